@@ -1,5 +1,6 @@
 using System.Globalization;
 using HarmonyLib;
+using UnityEngine;
 
 namespace LetsBuild
 {

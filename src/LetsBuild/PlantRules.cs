@@ -271,7 +271,7 @@ internal static class PlantRules
 
     // Light, then space.
     if (Settings.NeedOpenSky.Value && HasRoof(position)) return Plant.Status.NoSun;
-    if (Settings.NeedGrowSpace.Value && !HasSpace(position, plant.m_growRadius)) return Plant.Status.NotEnoughSpace;
+    if (Settings.NeedGrowSpace.Value && !HasSpace(position, plant.m_growRadius)) return Plant.Status.NoSpace;
 
     return Plant.Status.Healthy;
   }
@@ -307,7 +307,7 @@ internal static class PlantRules
         return "$piece_plant_toocold";
       case Plant.Status.NoSun:
         return "$piece_plant_nosun";
-      case Plant.Status.NotEnoughSpace:
+      case Plant.Status.NoSpace:
         return "$piece_plant_nospace";
       case Plant.Status.NoAttachPiece:
         return "$piece_plant_nowall";

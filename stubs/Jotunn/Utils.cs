@@ -1,0 +1,34 @@
+// Stand-in for Jötunn's NetworkCompatibility attribute, its Extensions namespace, and the global
+// ConfigurationManagerAttributes that Jötunn ships.
+using System;
+
+namespace Jotunn.Utils
+{
+    public enum CompatibilityLevel
+    {
+        EveryoneMustHaveMod = 2
+    }
+
+    public enum VersionStrictness
+    {
+        Minor = 2
+    }
+
+    [AttributeUsage(AttributeTargets.Class)]
+    public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    {
+        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
+        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
+    }
+}
+
+namespace Jotunn.Extensions
+{
+    // src imports this namespace and calls none of its extensions.
+    public static class GameObjectExtension;
+}
+
+public class ConfigurationManagerAttributes
+{
+    public bool? IsAdminOnly;
+}
