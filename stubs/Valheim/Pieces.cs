@@ -42,6 +42,7 @@ public partial class Piece : MonoBehaviour
     public bool m_canBeRemoved = true;
     public bool m_targetNonPlayerBuilt = true;
     public bool m_noVines;
+    public bool m_noInWater;
     public float m_extraPlacementDistance;
     public EffectList m_placeEffect = new EffectList();
 

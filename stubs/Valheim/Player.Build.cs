@@ -143,7 +143,7 @@ public partial class Player
         }
 
         bool hit = PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap,
-            out Collider waterSurface, false);
+            out Collider waterSurface, m_placementGhost != null && m_placementGhost.GetComponent<Piece>().m_noInWater);
         m_hoveringPiece = hit ? piece : null;
         if (m_placementGhost == null)
         {
@@ -162,7 +162,8 @@ public partial class Player
                 ghost.position = b.position - (a.position - ghost.position);
             }
 
-            m_placementStatus = Judge(ghostPiece, ghost.position, heightmap, flashGuardStone);
+            m_placementStatus = ghostPiece.m_noInWater && waterSurface != null ? PlacementStatus.Invalid
+                : Judge(ghostPiece, ghost.position, heightmap, flashGuardStone);
         }
 
         ghostPiece.SetInvalidPlacementHeightlight(m_placementStatus != PlacementStatus.Valid);

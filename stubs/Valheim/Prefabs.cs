@@ -112,6 +112,7 @@ public static class Prefabs
         s_workbench = bench.gameObject.AddComponent<CraftingStation>();
         s_workbench.m_name = bench.m_name;
         bench.m_category = global::Piece.PieceCategory.Crafting;
+        bench.m_noInWater = true;
 
         Snaps(Building(hammer, "wood_floor", "piece_woodfloor", "Wood floor", "Wood:2", new Vector3(2f, 0.2f, 2f)),
             new Vector3(0f, 0.2f, 0f), new Vector3(1f, 0f, 1f));

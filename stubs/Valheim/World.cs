@@ -22,7 +22,8 @@ public partial class Heightmap : MonoBehaviour
 
     public static Heightmap s_terrain;
 
-    // The terrain: a box on the "terrain" layer whose top is y = 0, over x, z in [-2000, 2000].
+    // The terrain: a box on the "terrain" layer whose top is y = 0, over x, z in [-2000, 2000]; west of the
+    // Meadows (x < -50) the Ocean, a Water surface at y = 1.
     private void Awake()
     {
         s_terrain = this;
@@ -30,6 +31,12 @@ public partial class Heightmap : MonoBehaviour
         BoxCollider box = gameObject.AddComponent<BoxCollider>();
         box.center = new Vector3(0f, -5f, 0f);
         box.size = new Vector3(4000f, 10f, 4000f);
+        GameObject sea = new GameObject("Ocean");
+        sea.layer = LayerMask.NameToLayer("Water");
+        sea.transform.SetParent(transform, false);
+        BoxCollider water = sea.AddComponent<BoxCollider>();
+        water.center = new Vector3(-1025f, 0.5f, 0f);
+        water.size = new Vector3(1950f, 1f, 4000f);
     }
 
     public static Heightmap FindHeightmap(Vector3 point)
