@@ -20,7 +20,9 @@ public class StartTests
 
         // A value edited in the file is what the next start holds.
         File.WriteAllText(config, File.ReadAllText(config).Replace("Grid size = 0.5", "Grid size = 1"));
-        output = host.Run("give Hammer; equip Hammer; build wood_floor; key H; key N");
+        // Its patches are applied: the placement ray snaps to the 2 m grid.
+        output = host.Run("give Hammer; equip Hammer; build wood_floor; key H; key N; look 1.13 0 2.41; status");
         Assert.Contains("message: Grid size: 2 m", output);
+        Assert.StartsWith("2.00 0.00 2.00", Host.Last(output, "ghost"));
     }
 }

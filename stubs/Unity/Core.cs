@@ -286,17 +286,10 @@ public class Transform : Component
         set => rotation = Quaternion.Euler(value);
     }
 
-    public Vector3 localEulerAngles
-    {
-        get => localRotation.eulerAngles;
-        set => localRotation = Quaternion.Euler(value);
-    }
-
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, localScale) : localScale;
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
     public Vector3 forward => rotation * Vector3.forward;
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
     {
@@ -353,7 +346,6 @@ public static class Time
     public static float deltaTime { get; internal set; }
     public static float unscaledDeltaTime { get; internal set; }
     public static int frameCount { get; internal set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
 }
 
 public static class Engine

@@ -164,8 +164,6 @@ public static class Mathf
     public static float Floor(float v) => MathF.Floor(v);
     public static int FloorToInt(float v) => (int)Floor(v);
     public static float Ceil(float v) => MathF.Ceiling(v);
-    public static int CeilToInt(float v) => (int)Ceil(v);
-    public static float Sign(float v) => v >= 0f ? 1f : -1f;
     public static bool Approximately(float a, float b) =>
         Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1.1754944e-38f * 8f);
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
@@ -182,8 +180,6 @@ public static class Mathf
         float d = Repeat(target - current, 360f);
         return d > 180f ? d - 360f : d;
     }
-    public static float MoveTowards(float current, float target, float maxDelta) =>
-        Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
     internal static string Text(string format, params float[] v) =>
         "(" + string.Join(", ", Array.ConvertAll(v, f => f.ToString(format, CultureInfo.InvariantCulture))) + ")";
 }
@@ -210,7 +206,6 @@ public struct Rect
     public float xMin => x;
     public float yMin => y;
     public float xMax => x + width;
-    public float yMax => y + height;
     public Vector2 center => new(x + width / 2f, y + height / 2f);
     public Vector2 size => new(width, height);
 }

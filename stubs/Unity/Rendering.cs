@@ -148,12 +148,6 @@ namespace UnityEngine
             get => sharedMaterials.Length > 0 ? sharedMaterials[0] : null;
             set => sharedMaterials = new[] { value };
         }
-
-        public Material material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
     }
 
     public class MeshRenderer : Renderer
@@ -246,24 +240,6 @@ namespace UnityEngine
         {
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
-        }
-
-        public Color Evaluate(float time)
-        {
-            float f = Span(colorKeys.Length, k => colorKeys[k].time, time, out int i, out int j);
-            Color c = Color.Lerp(colorKeys[i].color, colorKeys[j].color, f);
-            f = Span(alphaKeys.Length, k => alphaKeys[k].time, time, out i, out j);
-            c.a = Mathf.Lerp(alphaKeys[i].alpha, alphaKeys[j].alpha, f);
-            return c;
-        }
-
-        // The keys around time (keys in time order) and how far between them it lies.
-        private static float Span(int count, System.Func<int, float> at, float time, out int i, out int j)
-        {
-            i = 0;
-            while (i < count - 1 && at(i + 1) < time) i++;
-            j = Mathf.Min(i + 1, count - 1);
-            return Mathf.InverseLerp(at(i), at(j), time);
         }
     }
 

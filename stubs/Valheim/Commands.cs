@@ -181,8 +181,9 @@ public static class Commands
                     break;
                 }
 
+                float left = piece.GetHealthPercentage() * 100f - Num(1);
                 piece.Damage(Num(1));
-                Say("damage", piece.name.Replace("(Clone)", "") + " health " + (piece.GetHealthPercentage() * 100f).ToString("0") + " %");
+                Say("damage", piece.name.Replace("(Clone)", "") + (left > 0f ? " health " + left.ToString("0") + " %" : " destroyed"));
                 break;
             case "admin":
                 SynchronizationManager.Instance.SetAdmin(Arg(1) == "on");

@@ -96,7 +96,6 @@ public partial class ZInput
 
     private static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
     private static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-    private static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
     private static Vector2 s_mouse;
     private static float s_scroll;
 
@@ -107,8 +106,6 @@ public partial class ZInput
     public static bool GetButton(string name) => Buttons.TryGetValue(name, out KeyCode key) && Held.Contains(key);
 
     public static bool GetButtonDown(string name) => Buttons.TryGetValue(name, out KeyCode key) && Down.Contains(key);
-
-    public static bool GetButtonUp(string name) => Buttons.TryGetValue(name, out KeyCode key) && Up.Contains(key);
 
     public static Vector2 GetMouseDelta() => s_mouse;
 
@@ -144,10 +141,7 @@ public partial class ZInput
 
     public static void Release(KeyCode key)
     {
-        if (Held.Remove(key))
-        {
-            Up.Add(key);
-        }
+        Held.Remove(key);
     }
 
     public static void SetMouse(Vector2 delta, float scroll)
@@ -159,7 +153,6 @@ public partial class ZInput
     public static void EndFrame()
     {
         Down.Clear();
-        Up.Clear();
         SetMouse(Vector2.zero, 0f);
     }
 

@@ -49,7 +49,6 @@ public partial class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public bool m_equipped;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
 
@@ -180,7 +179,6 @@ public partial class Inventory
         return count;
     }
 
-    public bool HaveItem(string name, bool matchWorldLevel = true) => CountItems(name) > 0;
 
     // No item in this world is ever marked as spawned by cheats.
     public bool ItemCheated(Piece.Requirement[] requirements, int qualityLevel, bool matchWorldLevel) => false;
@@ -197,7 +195,6 @@ public partial class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 

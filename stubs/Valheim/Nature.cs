@@ -45,7 +45,6 @@ public partial class Plant : MonoBehaviour, Hoverable
     public float m_attachDistance;
     public GameObject m_healthy;
     public GameObject m_unhealthy;
-    public GameObject m_healthyGrown;
     public GameObject m_unhealthyGrown;
     public ZNetView m_nview;
     [System.NonSerialized] public Status m_status;

@@ -89,7 +89,6 @@ public partial class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
 
     public void Set(int hash, long value) => m_values[hash] = value;
     public void Set(int hash, float value) => m_values[hash] = value;
@@ -137,7 +136,6 @@ public partial class ZNetView : MonoBehaviour
 
     public bool IsValid() => GetZDO() != null;
 
-    public bool IsOwner() => IsValid();
 
     public void Destroy()
     {

@@ -175,7 +175,6 @@ public partial class DropTable
     public List<DropData> m_drops = new List<DropData>();
     public int m_dropMin = 1;
     public int m_dropMax = 1;
-    public float m_dropChance = 1f;
 }
 
 // A ward: within its radius only the player who placed it may build.

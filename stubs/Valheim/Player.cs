@@ -17,7 +17,6 @@ public partial class Player : Humanoid
     public float m_staminaRegen = 6f;
     public float m_staminaRegenDelay = 1f;
     public float m_eitr;
-    public float m_maxEitr;
     public float m_maxInteractDistance = 5f;
     public bool m_noPlacementCost;
     public GameObject m_hovering;
@@ -28,6 +27,9 @@ public partial class Player : Humanoid
     private float m_lastHoverInteractTime;
 
     protected override bool TakeInput() => true;
+
+    // The player's own id (its ZDO's), never 0, that pieces record as creator.
+    public long GetPlayerID() => ZNetView.ZdoOf(this)?.m_uid.ID ?? 0L;
 
     private void Update()
     {
