@@ -10,8 +10,7 @@ namespace UnityEngine;
 
 public enum FindObjectsSortMode
 {
-    None,
-    InstanceID
+    None
 }
 
 public class Object
@@ -35,7 +34,7 @@ public class Object
     public static bool operator ==(Object a, Object b) => a is null || b is null ? !a && !b : ReferenceEquals(a, b);
     public static bool operator !=(Object a, Object b) => !(a == b);
 
-    public static void Destroy(Object obj, float t = 0f) => Engine.s_doomed.Add((obj, Time.s_time + t));
+    public static void Destroy(Object obj) => Engine.s_doomed.Add(obj);
     public static void DestroyImmediate(Object obj) => Engine.Kill(obj);
     public static void DontDestroyOnLoad(Object target)
     {
@@ -165,17 +164,17 @@ public sealed class GameObject : Object
     public T[] GetComponents<T>() => All<T>(false, true);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => All<T>(true, includeInactive);
 
-    public T GetComponentInChildren<T>(bool includeInactive = false)
+    public T GetComponentInChildren<T>()
     {
-        T[] all = All<T>(true, includeInactive);
+        T[] all = All<T>(true, false);
         return all.Length > 0 ? all[0] : default;
     }
 
-    public T GetComponentInParent<T>(bool includeInactive = false)
+    public T GetComponentInParent<T>()
     {
         for (Transform t = transform; t != null; t = t.m_parent)
         {
-            if ((includeInactive || t.m_go.activeInHierarchy) && t.m_go.GetComponent<T>() is T found) return found;
+            if (t.m_go.activeInHierarchy && t.m_go.GetComponent<T>() is T found) return found;
         }
         return default;
     }
@@ -188,28 +187,14 @@ public class Component : Object
     public Transform transform => m_go?.transform;
     public bool CompareTag(string t) => m_go.CompareTag(t);
     public T GetComponent<T>() => m_go.GetComponent<T>();
-    public T[] GetComponents<T>() => m_go.GetComponents<T>();
-    public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
-    public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
-    public T GetComponentInParent<T>(bool includeInactive = false) => m_go.GetComponentInParent<T>(includeInactive);
+    public T[] GetComponentsInChildren<T>() => m_go.GetComponentsInChildren<T>();
+    public T GetComponentInChildren<T>() => m_go.GetComponentInChildren<T>();
+    public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
 }
 
 public class Behaviour : Component
 {
-    internal bool m_isEnabled = true;
-
-    public bool enabled
-    {
-        get => m_isEnabled;
-        set
-        {
-            bool was = isActiveAndEnabled;
-            m_isEnabled = value;
-            if (this is MonoBehaviour b && b.m_awake && was != isActiveAndEnabled) Engine.Call(b, value ? 1 : 6);
-        }
-    }
-
-    public bool isActiveAndEnabled => m_isEnabled && !m_dead && m_go != null && m_go.activeInHierarchy;
+    public bool isActiveAndEnabled => !m_dead && m_go != null && m_go.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -288,7 +273,6 @@ public class Transform : Component
 
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, localScale) : localScale;
     public Vector3 right => rotation * Vector3.right;
-    public Vector3 up => rotation * Vector3.up;
     public Vector3 forward => rotation * Vector3.forward;
 
     public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
@@ -352,8 +336,8 @@ public static class Engine
 {
     internal static readonly List<GameObject> s_all = new();
     internal static readonly List<MonoBehaviour> s_ticking = new();
-    internal static readonly List<(Object obj, double at)> s_doomed = new();
-    static readonly string[] Magic = { "Awake", "OnEnable", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDisable", "OnDestroy" };
+    internal static readonly List<Object> s_doomed = new();
+    static readonly string[] Magic = { "Awake", "Start", "FixedUpdate", "Update", "LateUpdate", "OnDestroy" };
     static readonly Dictionary<Type, MethodInfo[]> s_methods = new();
     static readonly Dictionary<Type, List<FieldInfo>> s_fields = new();
     const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -365,22 +349,21 @@ public static class Engine
         Time.deltaTime = Time.unscaledDeltaTime = dt;
         Time.frameCount++;
         MonoBehaviour[] all = s_ticking.ToArray();
-        for (int k = 2; k <= 5; k++)
+        for (int k = 1; k <= 4; k++)
         {
             foreach (MonoBehaviour b in all)
             {
-                if (b.m_awake && b.isActiveAndEnabled && b.m_started == (k > 2))
+                if (b.m_awake && b.isActiveAndEnabled && b.m_started == (k > 1))
                 {
                     b.m_started = true;
                     Call(b, k);
                 }
             }
         }
-        for (int i = 0; i < s_doomed.Count; i++)
+        while (s_doomed.Count > 0)
         {
-            if (s_doomed[i].at > Time.s_time + 1e-6) continue;
-            Object o = s_doomed[i].obj;
-            s_doomed.RemoveAt(i--);
+            Object o = s_doomed[0];
+            s_doomed.RemoveAt(0);
             Kill(o);
         }
     }
@@ -399,7 +382,7 @@ public static class Engine
         return found;
     }
 
-    internal static bool Ticks(Type type) => Array.FindIndex(Methods(type), 2, 4, m => m != null) >= 0;
+    internal static bool Ticks(Type type) => Array.FindIndex(Methods(type), 1, 4, m => m != null) >= 0;
 
     internal static void Call(MonoBehaviour b, int which)
     {
@@ -420,26 +403,23 @@ public static class Engine
             b.m_awake = true;
             Call(b, 0);
         }
-        if (b.isActiveAndEnabled) Call(b, 1);
     }
 
     internal static void Changed(GameObject go, bool was)
     {
-        if (go.activeInHierarchy != was) Notify(go, !was);
+        if (!was && go.activeInHierarchy) Notify(go);
     }
 
-    // The object went active (Awake, OnEnable) or inactive (OnDisable) in hierarchy, with its active children.
-    static void Notify(GameObject go, bool on)
+    // The object went active in hierarchy: its behaviours wake, with its active children's.
+    static void Notify(GameObject go)
     {
         foreach (Component c in go.m_comps.ToArray())
         {
-            if (!(c is MonoBehaviour b) || b.m_dead || go.activeInHierarchy != on) continue;
-            if (on) Wake(b);
-            else if (b.m_awake && b.m_isEnabled) Call(b, 6);
+            if (c is MonoBehaviour b && !b.m_dead && go.activeInHierarchy) Wake(b);
         }
         foreach (Transform k in go.transform.m_children.ToArray())
         {
-            if (k.m_go.m_active) Notify(k.m_go, on);
+            if (k.m_go.m_active) Notify(k.m_go);
         }
     }
 
@@ -452,11 +432,7 @@ public static class Engine
             go.transform.Link(null);
             Tear(go);
         }
-        if (o is MonoBehaviour b)
-        {
-            if (b.m_awake && b.isActiveAndEnabled) Call(b, 6);
-            End(b);
-        }
+        if (o is MonoBehaviour b) End(b);
         (o as Component)?.m_go?.m_comps.Remove((Component)o);
         o.m_dead = true;
     }
@@ -478,7 +454,7 @@ public static class Engine
 
     static void End(MonoBehaviour b)
     {
-        if (b.m_awake) Call(b, 7);
+        if (b.m_awake) Call(b, 5);
         s_ticking.Remove(b);
     }
 

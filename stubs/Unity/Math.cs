@@ -14,7 +14,6 @@ public struct Vector2
     public static Vector2 zero => default;
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => Mathf.Sqrt(sqrMagnitude);
-    public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
     public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
     public static Vector2 Scale(Vector2 a, Vector2 b) => a * b;
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
@@ -22,13 +21,11 @@ public struct Vector2
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator *(Vector2 a, float f) => new(a.x * f, a.y * f);
-    public static Vector2 operator *(float f, Vector2 a) => a * f;
     public static Vector2 operator /(Vector2 a, float f) => new(a.x / f, a.y / f);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
     public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public override string ToString() => Mathf.Text("F2", x, y);
+    public override string ToString() => Mathf.Text(x, y);
 }
 
 public struct Vector3
@@ -69,11 +66,10 @@ public struct Vector3
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
     public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float f) => new(a.x * f, a.y * f, a.z * f);
-    public static Vector3 operator *(float f, Vector3 a) => a * f;
     public static Vector3 operator /(Vector3 a, float f) => new(a.x / f, a.y / f, a.z / f);
     public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
     public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-    public override string ToString() => Mathf.Text("F2", x, y, z);
+    public override string ToString() => Mathf.Text(x, y, z);
 }
 
 public struct Vector4
@@ -84,7 +80,6 @@ public struct Vector4
     public static Vector4 Lerp(Vector4 a, Vector4 b, float t) => a + (b + a * -1f) * Mathf.Clamp01(t);
     public static Vector4 operator +(Vector4 a, Vector4 b) => new(a.x + b.x, a.y + b.y, a.z + b.z, a.w + b.w);
     public static Vector4 operator *(Vector4 a, float f) => new(a.x * f, a.y * f, a.z * f, a.w * f);
-    public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
 }
 
 public struct Quaternion
@@ -113,22 +108,8 @@ public struct Quaternion
         set => this = Euler(value);
     }
     static float Degrees(float radians) => Mathf.Repeat(radians * Mathf.Rad2Deg, 360f);
-    public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-    // Yaw and pitch turn forward onto f, then a roll about f brings up as near to `up` as it goes.
-    public static Quaternion LookRotation(Vector3 forward, Vector3 up)
-    {
-        Vector3 f = forward.normalized;
-        Quaternion q = Euler(-MathF.Asin(f.y) * Mathf.Rad2Deg, Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg, 0f);
-        Vector3 u = Vector3.ProjectOnPlane(up, f), v = q * Vector3.up;
-        return AngleAxis(Mathf.Atan2(Vector3.Dot(Vector3.Cross(v, u), f), Vector3.Dot(v, u)) * Mathf.Rad2Deg, f) * q;
-    }
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
     public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = Mathf.Min(Mathf.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
     public static Quaternion operator *(Quaternion a, Quaternion b) => new(
         a.w * b.x + a.x * b.w + a.y * b.z - a.z * b.y,
         a.w * b.y + a.y * b.w + a.z * b.x - a.x * b.z,
@@ -166,7 +147,6 @@ public static class Mathf
     public static float Ceil(float v) => MathF.Ceiling(v);
     public static bool Approximately(float a, float b) =>
         Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), 1.1754944e-38f * 8f);
-    public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
     public static float SmoothStep(float from, float to, float t)
     {
@@ -180,8 +160,8 @@ public static class Mathf
         float d = Repeat(target - current, 360f);
         return d > 180f ? d - 360f : d;
     }
-    internal static string Text(string format, params float[] v) =>
-        "(" + string.Join(", ", Array.ConvertAll(v, f => f.ToString(format, CultureInfo.InvariantCulture))) + ")";
+    internal static string Text(params float[] v) =>
+        "(" + string.Join(", ", Array.ConvertAll(v, f => f.ToString("F2", CultureInfo.InvariantCulture))) + ")";
 }
 
 public struct Color
@@ -190,10 +170,8 @@ public struct Color
     public Color(float r, float g, float b, float a = 1f) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
     public static Color white => new(1f, 1f, 1f);
     public static Color clear => default;
-    public static Color red => new(1f, 0f, 0f);
     public static Color Lerp(Color x, Color y, float t) => x + (y + x * -1f) * Mathf.Clamp01(t);
     public static Color operator +(Color x, Color y) => new(x.r + y.r, x.g + y.g, x.b + y.b, x.a + y.a);
-    public static Color operator *(Color x, Color y) => new(x.r * y.r, x.g * y.g, x.b * y.b, x.a * y.a);
     public static Color operator *(Color x, float f) => new(x.r * f, x.g * f, x.b * f, x.a * f);
     public static bool operator ==(Color x, Color y) => (x.r, x.g, x.b, x.a) == (y.r, y.g, y.b, y.a);
     public static bool operator !=(Color x, Color y) => !(x == y);
@@ -221,19 +199,6 @@ public struct Bounds
     }
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
-    public void SetMinMax(Vector3 min, Vector3 max)
-    {
-        extents = (max - min) * 0.5f;
-        center = min + extents;
-    }
-    public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public void Encapsulate(Bounds b)
-    {
-        Encapsulate(b.min);
-        Encapsulate(b.max);
-    }
-    public bool Contains(Vector3 p) =>
-        p.x >= min.x && p.x <= max.x && p.y >= min.y && p.y <= max.y && p.z >= min.z && p.z <= max.z;
 }
 
 public static class Random

@@ -8,21 +8,17 @@ namespace UnityEngine.Rendering
     public enum GraphicsDeviceType
     {
         Direct3D11 = 2,
-        Null = 4,
-        Vulkan = 21
+        Null = 4
     }
 
     public enum ShadowCastingMode
     {
         Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On
     }
 
     public enum IndexFormat
     {
-        UInt16,
         UInt32
     }
 }
@@ -127,13 +123,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        // Unity gives an own copy here; nothing in this world edits it, so the shared mesh serves.
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public class Renderer : Component
@@ -200,54 +189,39 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
         }
-
-        public Shader shader { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public struct GradientColorKey
     {
-        public Color color;
-        public float time;
-
         public GradientColorKey(Color col, float time)
         {
-            color = col;
-            this.time = time;
         }
     }
 
     public struct GradientAlphaKey
     {
         public float alpha;
-        public float time;
 
         public GradientAlphaKey(float alpha, float time)
         {
             this.alpha = alpha;
-            this.time = time;
         }
     }
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
         }
     }
 
     public enum TextureFormat
     {
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public class Texture2D : Object
@@ -282,10 +256,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
         public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        public float pixelsPerUnit => 100f;
 
         // The quad's corners in units, around the pivot.
         public Vector2[] vertices
@@ -297,12 +270,9 @@ namespace UnityEngine
             }
         }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite
-            {
-                texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit
-            };
+            return new Sprite { rect = rect, pivot = Vector2.Scale(pivot, rect.size) };
         }
     }
 

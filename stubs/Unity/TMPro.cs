@@ -8,9 +8,7 @@ namespace TMPro
     public enum TextWrappingModes
     {
         NoWrap,
-        Normal,
-        PreserveWhitespace,
-        PreserveWhitespaceNoWrap
+        Normal
     }
 
     public class TMP_Text : Graphic

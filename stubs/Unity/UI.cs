@@ -27,7 +27,7 @@ namespace UnityEngine
 
     public enum TextAnchor
     {
-        UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight
+        MiddleRight
     }
 
     public class Canvas : Behaviour
@@ -54,7 +54,6 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public RectTransform rectTransform => transform as RectTransform;
-        public Color color { get; set; } = Color.white;
     }
 
     public class Image : Graphic
@@ -98,7 +97,6 @@ namespace UnityEngine.UI
         public enum FitMode
         {
             Unconstrained,
-            MinSize,
             PreferredSize
         }
 
