@@ -45,8 +45,6 @@ public abstract class AcceptableValueBase
 {
     public abstract object Clamp(object value);
 
-    public abstract bool IsValid(object value);
-
     public abstract string ToDescriptionString();
 }
 
@@ -56,8 +54,6 @@ public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBa
     public T MaxValue { get; } = maxValue;
 
     public override object Clamp(object value) => MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-
-    public override bool IsValid(object value) => Equals(Clamp(value), value);
 
     public override string ToDescriptionString()
         => string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
@@ -77,7 +73,7 @@ public abstract class ConfigEntryBase(ConfigFile configFile, ConfigDefinition de
     public object DefaultValue { get; } = defaultValue;
     public abstract object BoxedValue { get; set; }
 
-    public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
+    public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue);
 
     public void SetSerializedValue(string value)
     {
@@ -99,7 +95,7 @@ public abstract class ConfigEntryBase(ConfigFile configFile, ConfigDefinition de
     {
         text.Append("## ").Append(Description.Description.Replace("\n", "\n## ")).Append('\n');
         text.Append("# Setting type: ").Append(SettingType.Name).Append('\n');
-        text.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(DefaultValue, SettingType)).Append('\n');
+        text.Append("# Default value: ").Append(TomlTypeConverter.ConvertToString(DefaultValue)).Append('\n');
         if (Description.AcceptableValues != null) text.Append(Description.AcceptableValues.ToDescriptionString()).Append('\n');
     }
 }
@@ -145,14 +141,12 @@ public class ConfigFile
     private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
     private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
     private readonly BepInPlugin _owner;
-    private bool _loading;
 
-    public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+    public ConfigFile(string configPath, BepInPlugin ownerMetadata)
     {
         ConfigFilePath = Path.GetFullPath(configPath);
         _owner = ownerMetadata;
         if (File.Exists(ConfigFilePath)) Reload();
-        else if (saveOnInit) Save();
     }
 
     public string ConfigFilePath { get; }
@@ -176,9 +170,9 @@ public class ConfigFile
         return entry;
     }
 
+    // Read before any entry is bound: every value waits for its Bind.
     public void Reload()
     {
-        _loading = true;
         var section = "";
         foreach (var line in File.ReadAllLines(ConfigFilePath).Select(l => l.Trim()).Where(l => !l.StartsWith("#")))
         {
@@ -189,18 +183,15 @@ public class ConfigFile
             }
             else if (parts.Length == 2)
             {
-                var definition = new ConfigDefinition(section, parts[0].Trim());
-                if (_entries.TryGetValue(definition, out var entry)) entry.SetSerializedValue(parts[1].Trim());
-                else _orphans[definition] = parts[1].Trim();
+                _orphans[new ConfigDefinition(section, parts[0].Trim())] = parts[1].Trim();
             }
         }
-        _loading = false;
     }
 
     public void Save()
     {
         var text = new StringBuilder();
-        if (_owner != null) text.Append($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}\n## Plugin GUID: {_owner.GUID}\n\n");
+        text.Append($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}\n## Plugin GUID: {_owner.GUID}\n\n");
         var lines = _entries.Select(e => (e.Key, e.Value, e.Value.GetSerializedValue()))
             .Concat(_orphans.Select(o => (o.Key, (ConfigEntryBase)null, o.Value)));
         foreach (var section in lines.GroupBy(l => l.Key.Section).OrderBy(g => g.Key, StringComparer.Ordinal))
@@ -221,7 +212,7 @@ public class ConfigFile
     internal void OnSettingChanged(object sender, ConfigEntryBase changed)
     {
         var args = new SettingChangedEventArgs(changed);
-        if (SaveOnConfigSet && !_loading) Save();
+        if (SaveOnConfigSet) Save();
         SettingChanged?.Invoke(sender, args);
         changed.RaiseChanged(sender, args);
     }
@@ -229,7 +220,7 @@ public class ConfigFile
 
 public static class TomlTypeConverter
 {
-    public static string ConvertToString(object value, Type valueType) => value switch
+    public static string ConvertToString(object value) => value switch
     {
         bool b => b ? "true" : "false",
         Color c => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a),

@@ -43,7 +43,7 @@ public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
     {
         var metadata = GetType().GetCustomAttribute<BepInPlugin>();
         Logger = new ManualLogSource(metadata.Name);
-        Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"), false, metadata);
+        Config = new ConfigFile(Path.Combine("BepInEx", "config", metadata.GUID + ".cfg"), metadata);
     }
 
     public ConfigFile Config { get; }

@@ -34,7 +34,6 @@ public static class CraftingStations
 
 public static class PieceTables
 {
-    public const string Hammer = "_HammerPieceTable";
     public const string Cultivator = "_CultivatorPieceTable";
 }
 

@@ -82,7 +82,6 @@ public class ItemManager
             if (!db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
             Main.AddToScene(item.ItemPrefab);
         }
-        db.UpdateRegisters();
         foreach (var item in _items)
         {
             var recipe = item.Recipe?.Recipe;
@@ -190,9 +189,12 @@ public class RenderManager
     public Sprite Render(RenderRequest renderRequest)
         => Sprite.Create(new Texture2D(128, 128, TextureFormat.RGBA32, false), new Rect(0, 0, 128, 128), new Vector2(0.5f, 0.5f));
 
-    public class RenderRequest(GameObject target)
+    public class RenderRequest
     {
-        public GameObject Target { get; } = target;
+        public RenderRequest(GameObject target)
+        {
+        }
+
         public Quaternion Rotation { get; set; }
         public bool UseCache { get; set; }
         public BepInPlugin TargetPlugin { get; set; }

@@ -15,10 +15,11 @@ namespace Jotunn.Utils
     }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public class NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) : Attribute
+    public class NetworkCompatibilityAttribute : Attribute
     {
-        public CompatibilityLevel EnforceModOnClients { get; } = enforceModOnClients;
-        public VersionStrictness EnforceSameVersion { get; } = enforceSameVersion;
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
+        {
+        }
     }
 }
 

@@ -9,7 +9,6 @@ public partial class Character : MonoBehaviour
 
     public Transform m_eye;
     public Rigidbody m_body;
-    public ZNetView m_nview;
     public float m_health = 25f;
     public float m_maxAirAltitude = -10000f;
     public float m_flySpeed = 20f;
@@ -19,7 +18,6 @@ public partial class Character : MonoBehaviour
     protected virtual void Awake()
     {
         m_body = GetComponent<Rigidbody>();
-        m_nview = GetComponent<ZNetView>();
         m_maxAirAltitude = transform.position.y;
     }
 
@@ -117,7 +115,7 @@ public partial class Humanoid : Character
     protected override void Awake()
     {
         base.Awake();
-        m_inventory = new Inventory("Inventory", 8, 4);
+        m_inventory = new Inventory(8, 4);
     }
 
     public Inventory GetInventory() => m_inventory;

@@ -186,7 +186,7 @@ public partial class MessageHud : MonoBehaviour
         }
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text)
     {
         Game.Output.WriteLine("message: " + Localization.instance.Localize(text));
     }

@@ -105,11 +105,6 @@ public partial class Game
 
     public static string SaveCharacter()
     {
-        if (Player.m_localPlayer == null)
-        {
-            return null;
-        }
-
         s_profile.SavePlayerData(Player.m_localPlayer);
         return s_profile.SavePlayerToDisk();
     }

@@ -8,22 +8,14 @@ public partial class ObjectDB : MonoBehaviour
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
     public List<Recipe> m_recipes = new List<Recipe>();
-    public Dictionary<int, GameObject> m_itemByHash = new Dictionary<int, GameObject>();
 
     // Public and not inlined: Jötunn's stand-in postfixes it.
     public void Awake()
     {
         instance = this;
-        UpdateRegisters();
     }
 
-    // Forgets the name index; it fills again from m_items as names are asked for.
-    public void UpdateRegisters()
-    {
-        m_itemByHash.Clear();
-    }
-
-    public GameObject GetItemPrefab(string name) => ZNetScene.Find(m_items, m_itemByHash, name);
+    public GameObject GetItemPrefab(string name) => ZNetScene.Find(m_items, name);
 }
 
 [System.Serializable]
@@ -48,7 +40,6 @@ public partial class ItemDrop : MonoBehaviour
     {
         public int m_stack = 1;
         public float m_durability = 100f;
-        public int m_quality = 1;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
 
@@ -61,7 +52,6 @@ public partial class ItemDrop : MonoBehaviour
         public enum ItemType
         {
             Material,
-            Consumable,
             Tool,
         }
 
@@ -85,14 +75,12 @@ public partial class ItemDrop : MonoBehaviour
 // A fixed number of slots (width x height), each holding one stack.
 public partial class Inventory
 {
-    public string m_name;
     public int m_width;
     public int m_height;
     public List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, int w, int h)
+    public Inventory(int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -115,8 +103,7 @@ public partial class Inventory
     public bool AddItem(ItemDrop.ItemData item)
     {
         int max = Mathf.Max(1, item.m_shared.m_maxStackSize);
-        List<ItemDrop.ItemData> stacks = m_inventory.FindAll(have => have != item &&
-            have.m_shared.m_name == item.m_shared.m_name && have.m_quality == item.m_quality);
+        List<ItemDrop.ItemData> stacks = m_inventory.FindAll(have => have != item && have.m_shared.m_name == item.m_shared.m_name);
         int room = GetEmptySlots() * max;
         foreach (ItemDrop.ItemData have in stacks)
         {
@@ -147,12 +134,12 @@ public partial class Inventory
         return true;
     }
 
-    public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
+    public void RemoveItem(string name, int amount)
     {
         for (int i = m_inventory.Count - 1; i >= 0 && amount > 0; i--)
         {
             ItemDrop.ItemData item = m_inventory[i];
-            if (Matches(item, name, itemQuality))
+            if (item.m_shared.m_name == name)
             {
                 int taken = Mathf.Min(amount, item.m_stack);
                 item.m_stack -= taken;
@@ -170,7 +157,7 @@ public partial class Inventory
         int count = 0;
         foreach (ItemDrop.ItemData item in m_inventory)
         {
-            if (Matches(item, name, quality))
+            if (item.m_shared.m_name == name)
             {
                 count += item.m_stack;
             }
@@ -182,11 +169,6 @@ public partial class Inventory
 
     // No item in this world is ever marked as spawned by cheats.
     public bool ItemCheated(Piece.Requirement[] requirements, int qualityLevel, bool matchWorldLevel) => false;
-
-    private static bool Matches(ItemDrop.ItemData item, string name, int quality)
-    {
-        return item.m_shared.m_name == name && (quality < 0 || item.m_quality == quality);
-    }
 }
 
 public partial class Recipe : ScriptableObject

@@ -12,7 +12,6 @@ public interface Interactable
 public interface Hoverable
 {
     string GetHoverText();
-    string GetHoverName();
 }
 
 public static partial class Utils
@@ -63,6 +62,10 @@ public partial class Localization
         { "piece_plant_nospace", "Not enough space" },
         { "piece_plant_nowall", "Needs something to climb" },
         { "KEY_Use", "E" },
+        { "inventory_pickup", "Pick" },
+        { "piece_beehive_extract", "Extract honey" },
+        { "piece_beehive_area", "Bees need a better biome" },
+        { "piece_beehive_freespace", "Bees need more space" },
         { "button_lshift", "Shift" },
         { "button_rshift", "Right Shift" },
         { "button_lalt", "Alt" },

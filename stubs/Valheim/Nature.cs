@@ -179,8 +179,6 @@ public partial class Plant : MonoBehaviour, Hoverable
         string reason = Reasons[(int)m_status];
         return Localization.instance.Localize(reason.Length == 0 ? m_name : m_name + " ( " + reason + " )");
     }
-
-    public string GetHoverName() => m_name;
 }
 
 public partial class Pickable : MonoBehaviour, Interactable, Hoverable
@@ -355,6 +353,4 @@ public partial class Beehive : MonoBehaviour, Interactable, Hoverable
             : m_honeyItem.m_itemData.m_shared.m_name + " x " + GetHoneyLevel();
         return Localization.instance.Localize(m_name + " ( " + state + " )\n[<color=yellow><b>$KEY_Use</b></color>] $piece_beehive_extract");
     }
-
-    public string GetHoverName() => m_name;
 }

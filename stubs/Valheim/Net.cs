@@ -94,7 +94,6 @@ public partial class ZDO
     public void Set(int hash, float value) => m_values[hash] = value;
     public void Set(int hash, int value) => m_values[hash] = value;
     public void Set(int hash, bool value) => m_values[hash] = value ? 1 : 0;
-    public void Set(int hash, string value) => m_values[hash] = value;
 }
 
 public static partial class ZDOVars
@@ -154,14 +153,13 @@ public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
 
     private void Awake()
     {
         instance = this;
     }
 
-    public GameObject GetPrefab(string name) => Find(m_prefabs, m_namedPrefabs, name);
+    public GameObject GetPrefab(string name) => Find(m_prefabs, name);
 
     public void AddPrefab(GameObject prefab)
     {
@@ -169,28 +167,10 @@ public partial class ZNetScene : MonoBehaviour
         {
             m_prefabs.Add(prefab);
         }
-
-        m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 
-    // A prefab by name from the index, else from the list (then indexed): a list that others
-    // add to stays searchable.
-    internal static GameObject Find(List<GameObject> list, Dictionary<int, GameObject> index, string name)
-    {
-        int hash = name.GetStableHashCode();
-        if (index.TryGetValue(hash, out GameObject found) && found != null && found.name == name)
-        {
-            return found;
-        }
-
-        found = list.Find(prefab => prefab != null && prefab.name == name);
-        if (found != null)
-        {
-            index[hash] = found;
-        }
-
-        return found;
-    }
+    // A prefab by name from the list, which others add to.
+    internal static GameObject Find(List<GameObject> list, string name) => list.Find(prefab => prefab != null && prefab.name == name);
 }
 
 public enum GlobalKeys

@@ -10,7 +10,6 @@ public partial class Piece : MonoBehaviour
         Misc,
         Crafting,
         BuildingWorkbench,
-        Furniture,
     }
 
     [System.Serializable]
@@ -18,10 +17,7 @@ public partial class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
         public bool m_recover = true;
-
-        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
     }
 
     public string m_name = "";
@@ -78,11 +74,10 @@ public partial class PieceTable : MonoBehaviour
     public Skills.SkillType m_skill;
 }
 
+// Effects are sights and sounds: none are made here.
 [System.Serializable]
 public partial class EffectList
 {
-    // Effects are sights and sounds: none are made here.
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f) => new GameObject[0];
 }
 
 // Health lives in the ZDO; m_health is the most it can be.
@@ -131,8 +126,6 @@ public partial class WearNTear : MonoBehaviour
 public enum DestructibleType
 {
     Default = 1,
-    Tree = 2,
-    Character = 4,
 }
 
 public partial class HitData
@@ -166,14 +159,10 @@ public partial class DropTable
     [System.Serializable]
     public struct DropData
     {
-        public GameObject m_item;
-        public int m_stackMin;
         public int m_stackMax;
-        public float m_weight;
     }
 
     public List<DropData> m_drops = new List<DropData>();
-    public int m_dropMin = 1;
     public int m_dropMax = 1;
 }
 

@@ -19,9 +19,7 @@ public partial class Player
 
     public enum RequirementMode
     {
-        CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        CanBuild
     }
 
     public PieceTable m_buildPieces;
@@ -84,7 +82,7 @@ public partial class Player
     }
 
     // Each frame in build mode: the wheel turns, the ghost follows the aim, Attack places or repairs, Remove removes.
-    private void UpdatePlacement(bool takeInput, float dt)
+    private void UpdatePlacement(bool takeInput)
     {
         if (!InPlaceMode() || IsDead())
         {
@@ -399,8 +397,6 @@ public partial class Player
         {
             made.SetCreator(GetPlayerID());
         }
-
-        piece.m_placeEffect.Create(pos, rot, placed.transform);
     }
 
     private void Repair(ItemDrop.ItemData toolItem, Piece repairPiece)
@@ -476,22 +472,21 @@ public partial class Player
 
     public bool HaveRequirements(Piece piece, RequirementMode mode)
     {
-        if (piece.m_craftingStation != null && mode == RequirementMode.CanBuild &&
+        if (piece.m_craftingStation != null &&
             !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position))
         {
             return false;
         }
 
-        if (mode == RequirementMode.IsKnown || ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
+        if (ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
         {
             return true;
         }
 
         foreach (Piece.Requirement requirement in piece.m_resources)
         {
-            if (requirement.m_resItem != null && requirement.m_amount > 0 &&
-                m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) <
-                (mode == RequirementMode.CanBuild ? requirement.m_amount : 1))
+            if (requirement.m_resItem != null &&
+                m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) < requirement.m_amount)
             {
                 return false;
             }
@@ -500,14 +495,13 @@ public partial class Player
         return true;
     }
 
-    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1, int multiplier = 1)
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel, int itemQuality = -1)
     {
         foreach (Piece.Requirement requirement in requirements)
         {
-            int amount = requirement.GetAmount(qualityLevel) * multiplier;
-            if (requirement.m_resItem != null && amount > 0)
+            if (requirement.m_resItem != null)
             {
-                m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, amount, itemQuality);
+                m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.m_amount);
             }
         }
     }

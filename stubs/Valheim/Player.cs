@@ -20,7 +20,6 @@ public partial class Player : Humanoid
     public float m_maxInteractDistance = 5f;
     public bool m_noPlacementCost;
     public GameObject m_hovering;
-    public Vector3 m_hoveringPoint;
     public float m_lookYaw;
     public float m_lookPitch;
     private float m_staminaRegenTimer;
@@ -55,7 +54,7 @@ public partial class Player : Humanoid
             Interact(m_hovering, !ZInput.GetButtonDown("Use"), ZInput.GetButton("AltPlace"));
         }
 
-        UpdatePlacement(takeInput, dt);
+        UpdatePlacement(takeInput);
     }
 
     // What the camera looks at within reach of the eyes.
@@ -68,7 +67,6 @@ public partial class Player : Humanoid
         {
             Rigidbody body = hit.collider.attachedRigidbody;
             m_hovering = body != null ? body.gameObject : hit.collider.gameObject;
-            m_hoveringPoint = hit.point;
         }
     }
 
@@ -141,7 +139,7 @@ public partial class Player : Humanoid
     {
         if (MessageHud.instance != null && ReferenceEquals(this, m_localPlayer))
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg);
         }
     }
 

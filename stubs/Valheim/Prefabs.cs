@@ -95,9 +95,8 @@ public static class Prefabs
         {
             GameObject decoration = Box(Make(name, "Default_small"), new Vector3(0.8f, 1f, 0.8f));
             DropTable drops = decoration.AddComponent<DropOnDestroyed>().m_dropWhenDestroyed;
-            drops.m_dropMin = 1;
             drops.m_dropMax = picks;
-            drops.m_drops.Add(new DropTable.DropData { m_item = s_byName["Wood"], m_stackMin = 1, m_stackMax = stack, m_weight = 1f });
+            drops.m_drops.Add(new DropTable.DropData { m_stackMax = stack });
         }
 
         GameObject box = Box(Make("BeeBox", "piece"), new Vector3(0.8f, 1f, 0.8f));
@@ -130,24 +129,13 @@ public static class Prefabs
             new Vector3(1.5f, 2f, 1.5f)).gameObject.AddComponent<ShieldGenerator>();
 
         Heightmap.Biome crops = Temperate | Heightmap.Biome.Swamp;
-        Plant(cultivator, "sapling_carrot", "piece_sapling_carrot", "Carrot sapling", "CarrotSeeds:1", crops, 4000f, 5000f, 0.5f, "Pickable_Carrot");
-        Plant(cultivator, "sapling_turnip", "piece_sapling_turnip", "Turnip sapling", "TurnipSeeds:1", crops, 4000f, 5000f, 0.5f, "Pickable_Turnip");
-        Plant(cultivator, "Beech_Sapling", "piece_sapling_beech", "Beech sapling", "BeechSeeds:1", Temperate, 3000f, 5000f, 2f, "Beech1");
+        Plant(cultivator, "sapling_carrot", "piece_sapling_carrot", "Carrot sapling", "CarrotSeeds:1", crops, 4000f, 0.5f, "Pickable_Carrot");
+        Plant(cultivator, "sapling_turnip", "piece_sapling_turnip", "Turnip sapling", "TurnipSeeds:1", crops, 4000f, 0.5f, "Pickable_Turnip");
+        Plant(cultivator, "Beech_Sapling", "piece_sapling_beech", "Beech sapling", "BeechSeeds:1", Temperate, 3000f, 2f, "Beech1");
         Plant vine = Plant(cultivator, "VineAsh_sapling", "piece_sapling_vineash", "Ashvine sapling", "VineberrySeeds:1",
-            Temperate | Heightmap.Biome.AshLands, 3000f, 5000f, 0.5f, "VineAsh");
+            Temperate | Heightmap.Biome.AshLands, 3000f, 0.5f, "VineAsh");
         vine.m_attachDistance = 1.8f;
         vine.m_tolerateHeat = true;
-
-        string[] words =
-        {
-            "inventory_pickup:Pick", "piece_beehive_extract:Extract honey", "piece_beehive_area:Bees need a better biome",
-            "piece_beehive_freespace:Bees need more space",
-        };
-        foreach (string word in words)
-        {
-            Localization.instance.AddWord(word.Split(':')[0], word.Split(':')[1]);
-        }
-
         return s_made;
     }
 
@@ -271,8 +259,9 @@ public static class Prefabs
     }
 
     // A cultivator plant: a crop (grows into a pickable) needs cultivated ground; a sapling grows into a tree.
+    // It is grown between growTime and 5000 s.
     private static Plant Plant(PieceTable table, string name, string token, string english, string cost,
-        Heightmap.Biome biome, float growTime, float growTimeMax, float radius, string grows)
+        Heightmap.Biome biome, float growTime, float radius, string grows)
     {
         Piece piece = Piece(table, name, token, english, cost, new Vector3(0.3f, 0.5f, 0.3f), "piece_nonsolid");
         bool crop = s_byName[grows].GetComponent<Pickable>() != null;
@@ -285,7 +274,7 @@ public static class Prefabs
         plant.m_biome = biome;
         plant.m_needCultivatedGround = crop;
         plant.m_growTime = growTime;
-        plant.m_growTimeMax = growTimeMax;
+        plant.m_growTimeMax = 5000f;
         plant.m_growRadius = radius;
         plant.m_grownPrefabs = new[] { s_byName[grows] };
         plant.m_minScale = crop ? 1f : 0.8f;

@@ -90,11 +90,6 @@ public partial class WorldGenerator
         return strip >= 0 && strip < Strips.Length ? Strips[strip] : Heightmap.Biome.Ocean;
     }
 
-    public Heightmap.Biome GetBiome(Vector3 point)
-    {
-        return BiomeAt(point.x);
-    }
-
     // One object per 64 m cell, of the biome at the cell's centre. Cells whose z index is 5 mod 8
     // (z in [320, 384) + 512 k, away from the start area) carry an overlay forcing ThunderStorm (wet).
     public BiomeSector GetBiomeSector(Vector3 point, bool includeAlt)
@@ -151,7 +146,6 @@ public partial class EnvSetup
 [System.Serializable]
 public partial class EnvEntry
 {
-    public string m_environment = "";
     public EnvSetup m_env;
     public float m_weight = 1f;
     public bool m_ashlandsOverride;
@@ -201,7 +195,7 @@ public partial class EnvMan : MonoBehaviour
                 string name = part[0].TrimStart('^', '!');
                 list.Add(new EnvEntry
                 {
-                    m_environment = name, m_env = GetEnv(name), m_weight = int.Parse(part[1]),
+                    m_env = GetEnv(name), m_weight = int.Parse(part[1]),
                     m_ashlandsOverride = entry[0] == '^', m_deepnorthOverride = entry[0] == '!',
                 });
             }
