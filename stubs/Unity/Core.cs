@@ -210,16 +210,11 @@ public class Transform : Component
     [NonSerialized] internal Transform m_parent;
     [NonSerialized] internal List<Transform> m_children = new();
 
-    public Transform parent
-    {
-        get => m_parent;
-        set => SetParent(value);
-    }
+    public Transform parent => m_parent;
 
     public Transform root => m_parent != null ? m_parent.root : this;
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
-    public void SetParent(Transform p) => SetParent(p, true);
 
     public void SetParent(Transform p, bool worldPositionStays)
     {
@@ -265,11 +260,7 @@ public class Transform : Component
         set => localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value;
     }
 
-    public Vector3 eulerAngles
-    {
-        get => rotation.eulerAngles;
-        set => rotation = Quaternion.Euler(value);
-    }
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, localScale) : localScale;
     public Vector3 right => rotation * Vector3.right;

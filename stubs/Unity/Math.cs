@@ -95,7 +95,6 @@ public struct Quaternion
     // Unity's order: z first, then x, then y (about the world axes).
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-    public static Quaternion Euler(Vector3 e) => Euler(e.x, e.y, e.z);
     public Vector3 eulerAngles
     {
         get
@@ -105,7 +104,6 @@ public struct Quaternion
             float ey = locked ? Mathf.Atan2(2f * (w * y - x * z), 1f - 2f * (y * y + z * z)) : Mathf.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
             return new Vector3(Degrees(Mathf.Atan2(sx, Mathf.Sqrt(m10 * m10 + m11 * m11))), Degrees(ey), locked ? 0f : Degrees(Mathf.Atan2(m10, m11)));
         }
-        set => this = Euler(value);
     }
     static float Degrees(float radians) => Mathf.Repeat(radians * Mathf.Rad2Deg, 360f);
     public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
@@ -192,11 +190,7 @@ public struct Bounds
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) => (this.center, extents) = (center, size * 0.5f);
-    public Vector3 size
-    {
-        get => extents * 2f;
-        set => extents = value * 0.5f;
-    }
+    public Vector3 size => extents * 2f;
     public Vector3 min => center - extents;
     public Vector3 max => center + extents;
 }

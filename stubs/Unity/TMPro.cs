@@ -14,7 +14,7 @@ namespace TMPro
     public class TMP_Text : Graphic
     {
         public string text { get; set; } = "";
-        public float fontSize { get; set; } = 36f;
+        public float fontSize { get; } = 36f;
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
 
         public Vector2 GetPreferredValues(string text) =>

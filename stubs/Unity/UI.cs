@@ -58,16 +58,9 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        private Sprite _override;
-
         public Sprite sprite { get; set; }
         public bool preserveAspect { get; set; }
-
-        public Sprite overrideSprite
-        {
-            get => _override != null ? _override : sprite;
-            set => _override = value;
-        }
+        public Sprite overrideSprite => sprite;
     }
 
     public abstract class LayoutGroup : MonoBehaviour

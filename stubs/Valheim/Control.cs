@@ -51,8 +51,6 @@ public partial class GameCamera : MonoBehaviour
 {
     public static GameCamera instance;
 
-    public float m_distance;
-
     private void Awake()
     {
         instance = this;
@@ -71,14 +69,13 @@ public partial class GameCamera : MonoBehaviour
         UpdateCamera(Time.unscaledDeltaTime);
     }
 
-    // Looks the way the eyes look, m_distance behind them.
+    // Looks from the eyes the way they look.
     private void UpdateCamera(float dt)
     {
         Player player = Player.m_localPlayer;
         if (player != null && player.m_eye != null)
         {
-            transform.rotation = player.m_eye.rotation;
-            transform.position = player.m_eye.position - transform.forward * m_distance;
+            transform.SetPositionAndRotation(player.m_eye.position, player.m_eye.rotation);
         }
     }
 }

@@ -45,9 +45,7 @@ public partial class Game
         Add<EnvMan>("_EnvMan");
         new WorldGenerator();
         Add<Heightmap>("Terrain");
-        Location noBuild = Add<Location>("NoBuildLocation", new Vector3(-30f, 0f, -30f));
-        noBuild.m_noBuild = true;
-        noBuild.m_exteriorRadius = 10f;
+        Add<Location>("NoBuildLocation", new Vector3(-30f, 0f, -30f));
 
         // ZNetScene and ObjectDB wake once they hold the prefabs (ObjectDB's Awake fires Jötunn's events).
         List<GameObject> prefabs = Prefabs.Build();

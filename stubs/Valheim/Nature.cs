@@ -72,7 +72,7 @@ public partial class Plant : MonoBehaviour, Hoverable
     {
         ZDO zdo = Zdo();
         Random.State state = Random.state;
-        Random.InitState(zdo != null ? (int)(zdo.m_uid.UserID + zdo.m_uid.ID) : 0);
+        Random.InitState(zdo != null ? (int)zdo.m_uid.ID : 0);
         float time = Random.Range(m_growTime, m_growTimeMax);
         Random.state = state;
         return time;
@@ -188,7 +188,6 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
     public float m_respawnTimeMinutes;
     public GameObject m_hideWhenPicked;
     public bool m_harvestable;
-    public string m_overrideName = "";
     public ZNetView m_nview;
     [System.NonSerialized] public bool m_picked;
 
@@ -270,7 +269,7 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
 
     public string GetHoverName()
     {
-        return !string.IsNullOrEmpty(m_overrideName) ? m_overrideName : m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+        return m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
     }
 }
 

@@ -64,7 +64,6 @@ public partial class ZNet : MonoBehaviour
 
 public struct ZDOID
 {
-    public long UserID;
     public uint ID;
 }
 
@@ -182,14 +181,14 @@ public enum GlobalKeys
 public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
-    public HashSet<GlobalKeys> m_globalKeysEnums = new HashSet<GlobalKeys>();
 
     private void Awake()
     {
         instance = this;
     }
 
-    public bool GetGlobalKey(GlobalKeys key) => m_globalKeysEnums.Contains(key);
+    // No global key is set in this world.
+    public bool GetGlobalKey(GlobalKeys key) => false;
 }
 
 public partial class ZPackage

@@ -217,7 +217,6 @@ public partial class Location : MonoBehaviour
 {
     public static readonly List<Location> m_allLocations = new List<Location>();
 
-    public bool m_noBuild = true;
     public float m_exteriorRadius = 10f;
 
     private void Awake()
@@ -234,7 +233,7 @@ public partial class Location : MonoBehaviour
     {
         foreach (Location location in m_allLocations)
         {
-            if (location.m_noBuild && Utils.DistanceXZ(location.transform.position, point) < location.m_exteriorRadius)
+            if (Utils.DistanceXZ(location.transform.position, point) < location.m_exteriorRadius)
             {
                 return true;
             }

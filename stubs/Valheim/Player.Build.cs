@@ -181,7 +181,7 @@ public partial class Player
             return PlacementStatus.PrivateZone;
         }
 
-        if ((piece.m_groundOnly || piece.m_groundPiece) && heightmap == null)
+        if (piece.m_groundOnly && heightmap == null)
         {
             return PlacementStatus.Invalid;
         }
@@ -189,17 +189,6 @@ public partial class Player
         if (piece.m_cultivatedGroundOnly && (heightmap == null || !heightmap.IsCultivated(at)))
         {
             return PlacementStatus.NeedCultivated;
-        }
-
-        if (piece.m_vegetationGroundOnly && (heightmap == null || (heightmap.GetBiome(at) == Heightmap.Biome.AshLands
-                ? heightmap.GetVegetationMask(at) > 0.1f : heightmap.GetVegetationMask(at) < 0.25f)))
-        {
-            return PlacementStatus.NeedDirt;
-        }
-
-        if (piece.m_onlyInBiome != Heightmap.Biome.None && (Heightmap.FindBiome(at) & piece.m_onlyInBiome) == Heightmap.Biome.None)
-        {
-            return PlacementStatus.WrongBiome;
         }
 
         return PlacementStatus.Valid;
@@ -255,10 +244,8 @@ public partial class Player
         out Collider waterSurface, bool water)
     {
         Transform view = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
-        Piece ghost = m_placementGhost != null ? m_placementGhost.GetComponent<Piece>() : null;
-        float reach = m_maxPlaceDistance + (ghost != null ? ghost.m_extraPlacementDistance : 0f);
         if (Physics.Raycast(view.position, view.forward, out RaycastHit hit, 50f, water ? m_placeWaterRayMask : m_placeRayMask)
-            && hit.collider.attachedRigidbody == null && Vector3.Distance(m_eye.position, hit.point) < reach)
+            && hit.collider.attachedRigidbody == null && Vector3.Distance(m_eye.position, hit.point) < m_maxPlaceDistance)
         {
             point = hit.point;
             normal = hit.normal;
@@ -362,7 +349,7 @@ public partial class Player
         }
 
         bool itemCheated = (m_inventory.ItemCheated(piece.m_resources, -1, true) || cheat) && !PlayerProfile.s_bypassCheatChecks;
-        if (!cheat && !ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
+        if (!cheat)
         {
             ConsumeResources(piece.m_resources, 0);
         }
@@ -476,11 +463,6 @@ public partial class Player
             !CraftingStation.HaveBuildStationInRange(piece.m_craftingStation.m_name, transform.position))
         {
             return false;
-        }
-
-        if (ZoneSystem.instance.GetGlobalKey(piece.FreeBuildKey()))
-        {
-            return true;
         }
 
         foreach (Piece.Requirement requirement in piece.m_resources)
