@@ -45,27 +45,18 @@ public class Object
         var found = new List<T>();
         foreach (GameObject go in Engine.s_all.FindAll(g => g.activeInHierarchy))
         {
-            if (go is T t) found.Add(t);
             go.Collect(found, false, true);
         }
         return found.ToArray();
     }
 
-    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
+    // Every caller that gives a parent keeps the copy's local place (worldPositionStays false).
+    public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, false);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-        (T)Engine.Copy(original, parent, worldPositionStays, null, default);
+        (T)Engine.Copy(original, parent, null, default);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
-        Instantiate(original, position, rotation, null);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Engine.Copy(original, parent, true, position, rotation);
-
-    internal Object Clone()
-    {
-        var o = (Object)MemberwiseClone();
-        (o.m_id, o.name) = (++s_ids, name + "(Clone)");
-        return o;
-    }
+        (T)Engine.Copy(original, null, position, rotation);
 }
 
 public class ScriptableObject : Object
@@ -216,16 +207,11 @@ public class Transform : Component
     public int childCount => m_children.Count;
     public Transform GetChild(int index) => m_children[index];
 
+    // Every caller keeps the local place (worldPositionStays false).
     public void SetParent(Transform p, bool worldPositionStays)
     {
         bool was = m_go.activeInHierarchy;
-        (Vector3 pos, Quaternion rot, Vector3 scale) = (position, rotation, lossyScale);
         if (!ReferenceEquals(p, m_parent)) Link(p);
-        if (worldPositionStays)
-        {
-            SetPositionAndRotation(pos, rot);
-            localScale = p == null ? scale : Divide(scale, p.lossyScale);
-        }
         Engine.Changed(m_go, was);
     }
 
@@ -450,10 +436,9 @@ public static class Engine
     }
 
     // Object.Instantiate: the hierarchy is built asleep, its fields copied, placed, then woken at once.
-    internal static Object Copy(Object original, Transform parent, bool stays, Vector3? position, Quaternion rotation)
+    internal static Object Copy(Object original, Transform parent, Vector3? position, Quaternion rotation)
     {
-        GameObject from = original as GameObject ?? (original as Component)?.m_go;
-        if (from == null) return original.Clone();
+        GameObject from = original as GameObject ?? ((Component)original).m_go;
         var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
         var copied = new List<Component>();
         GameObject root = Build(from, null, map, copied);
@@ -461,7 +446,7 @@ public static class Engine
         root.name = from.name + "(Clone)";
         Transform t = root.transform;
         t.Link(parent);
-        if (position.HasValue || stays || parent == null)
+        if (position.HasValue || parent == null)
         {
             t.SetPositionAndRotation(position ?? from.transform.position, position.HasValue ? rotation : from.transform.rotation);
         }

@@ -46,7 +46,7 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Vector2[] uv2 { get; set; } = new Vector2[0];
         public IndexFormat indexFormat { get; set; }
-        public bool isReadable { get; set; } = true;
+        public bool isReadable { get; } = true;
         public Bounds bounds { get; set; }
 
         public int subMeshCount

@@ -11,15 +11,14 @@ public partial class Game
 
     private static readonly List<GameObject> s_world = new List<GameObject>();
     private static PlayerProfile s_profile;
-    private static TextWriter s_output;
 
-    // Where the game's lines go: the output of Run, else stdout.
-    public static TextWriter Output => s_output ?? System.Console.Out;
+    // Where the game's lines go: the output of Run.
+    public static TextWriter Output { get; private set; }
 
     // Starts the world, reads typed commands until `quit` or the end of the input, and closes the world.
     public static void Run(TextReader input, TextWriter output)
     {
-        s_output = output;
+        Output = output;
         StartWorld();
         string line;
         while ((line = input.ReadLine()) != null && Commands.Execute(line, output))
@@ -28,7 +27,6 @@ public partial class Game
 
         CloseWorld();
         output.Flush();
-        s_output = null;
     }
 
     public static void Frame()

@@ -348,14 +348,13 @@ public partial class Player
             return false;
         }
 
-        bool itemCheated = (m_inventory.ItemCheated(piece.m_resources, -1, true) || cheat) && !PlayerProfile.s_bypassCheatChecks;
         if (!cheat)
         {
             ConsumeResources(piece.m_resources, 0);
         }
 
         Transform ghost = m_placementGhost.transform;
-        PlacePiece(piece, ghost.position, ghost.rotation, true, itemCheated);
+        PlacePiece(piece, ghost.position, ghost.rotation, true, cheat);
         if (piece.m_randomInitBuildRotation)
         {
             m_placeRotation = Random.Range(0, 16);

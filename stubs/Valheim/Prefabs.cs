@@ -197,10 +197,7 @@ public static class Prefabs
         shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
         shared.m_buildPieces = table;
         shared.m_useDurability = true;
-        shared.m_maxDurability = 100f;
-        shared.m_useDurabilityDrain = 1f;
         shared.m_attack.m_attackStamina = 5f;
-        shared.m_attack.m_attackEitr = 0f;
         return table;
     }
 

@@ -133,7 +133,7 @@ public partial class AltBiome
 
 public partial class AltBiomeWorldData
 {
-    public bool IsReady { get; set; } = true;
+    public bool IsReady { get; } = true;
 }
 
 [System.Serializable]
