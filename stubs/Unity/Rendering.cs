@@ -173,16 +173,12 @@ namespace UnityEngine
     {
     }
 
+    // Sprites/Default, the one built-in shader asked for, is known.
     public class Shader : Object
     {
-        private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>();
+        private static Shader s_sprites;
 
-        public static Shader Find(string name)
-        {
-            if (name != "Sprites/Default" && name != "Unlit/Color" && name != "Standard") return null;
-            if (!Known.TryGetValue(name, out Shader shader)) Known[name] = shader = new Shader { name = name };
-            return shader;
-        }
+        public static Shader Find(string name) => name == "Sprites/Default" ? s_sprites ??= new Shader { name = name } : null;
     }
 
     public class Material : Object

@@ -72,10 +72,10 @@ public partial class Hud : MonoBehaviour
     // Lines under the canvas beside the game's own bar and cost panel (a label, then key parts), then the cost.
     public void Report(TextWriter output)
     {
-        KeyHints hints = GetComponent<KeyHints>();
+        GameObject hints = GetComponent<KeyHints>().m_buildHints;
         foreach (Transform panel in Active(transform))
         {
-            if (panel.gameObject != m_buildHud && (hints == null || panel.gameObject != hints.m_buildHints))
+            if (panel.gameObject != m_buildHud && panel.gameObject != hints)
             {
                 foreach (Transform row in Active(panel))
                 {
@@ -201,7 +201,7 @@ public partial class KeyHints : MonoBehaviour
     private void Update()
     {
         Player player = Player.m_localPlayer;
-        bool show = player != null && player.InPlaceMode() && !Hud.IsPieceSelectionVisible();
+        bool show = player != null && player.InPlaceMode();
         if (m_buildHints.activeSelf != show)
         {
             m_buildHints.SetActive(show);
@@ -241,9 +241,6 @@ public partial class Localize : MonoBehaviour
     private void Awake()
     {
         TMP_Text text = GetComponent<TMP_Text>();
-        if (text != null)
-        {
-            text.text = Localization.instance.Localize(text.text);
-        }
+        text.text = Localization.instance.Localize(text.text);
     }
 }

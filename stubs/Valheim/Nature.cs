@@ -194,17 +194,19 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        m_picked = m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool(ZDOVars.s_picked);
+        m_picked = Zdo()?.GetBool(ZDOVars.s_picked) == true;
     }
 
-    public int GetEnabled => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_enabled, 1) : 1;
+    private ZDO Zdo() => m_nview != null ? m_nview.GetZDO() : null;
+
+    public int GetEnabled => Zdo()?.GetInt(ZDOVars.s_enabled, 1) ?? 1;
 
     public bool GetPicked() => m_picked;
 
     // Picks it when ripe: its item into the inventory; a crop (no respawn) is removed, others grow back.
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
-        if (m_nview == null || !m_nview.IsValid() || m_picked || GetEnabled != 1)
+        if (Zdo() == null || m_picked || GetEnabled != 1)
         {
             return false;
         }
@@ -222,13 +224,10 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
     public void SetPicked(bool picked)
     {
         m_picked = picked;
-        if (m_nview != null && m_nview.IsValid())
+        Zdo()?.Set(ZDOVars.s_picked, picked);
+        if (picked)
         {
-            m_nview.GetZDO().Set(ZDOVars.s_picked, picked);
-            if (picked)
-            {
-                m_nview.GetZDO().Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
-            }
+            Zdo()?.Set(ZDOVars.s_pickedTime, ZNet.instance.GetTime().Ticks);
         }
 
         Show();
@@ -236,11 +235,7 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
 
     public void SetEnabled(int enabled)
     {
-        if (m_nview != null && m_nview.IsValid())
-        {
-            m_nview.GetZDO().Set(ZDOVars.s_enabled, enabled);
-        }
-
+        Zdo()?.Set(ZDOVars.s_enabled, enabled);
         Show();
     }
 
@@ -254,9 +249,8 @@ public partial class Pickable : MonoBehaviour, Interactable, Hoverable
 
     private void Update()
     {
-        if (m_picked && m_respawnTimeMinutes > 0f && m_nview != null && m_nview.IsValid()
-            && (ZNet.instance.GetTime() - new System.DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime)))
-            .TotalMinutes >= m_respawnTimeMinutes)
+        if (m_picked && m_respawnTimeMinutes > 0f && Zdo() != null
+            && (ZNet.instance.GetTime() - new System.DateTime(Zdo().GetLong(ZDOVars.s_pickedTime))).TotalMinutes >= m_respawnTimeMinutes)
         {
             SetPicked(false);
         }

@@ -97,7 +97,7 @@ public partial class Player
 
         UpdatePlacementGhost(false);
         ItemDrop.ItemData tool = m_rightItem;
-        if (!takeInput || tool == null || Hud.IsPieceSelectionVisible())
+        if (!takeInput || tool == null)
         {
             return;
         }
