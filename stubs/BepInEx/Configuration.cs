@@ -225,15 +225,13 @@ public static class TomlTypeConverter
         bool b => b ? "true" : "false",
         Color c => Hex(c.r) + Hex(c.g) + Hex(c.b) + Hex(c.a),
         KeyboardShortcut k => k.Serialize(),
-        IFormattable number and not Enum => number.ToString(null, CultureInfo.InvariantCulture),
+        IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
         _ => value?.ToString() ?? ""
     };
 
     public static object ConvertToValue(string value, Type valueType)
     {
-        if (valueType == typeof(string)) return value;
         if (valueType == typeof(bool)) return bool.Parse(value);
-        if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
         if (valueType == typeof(KeyboardShortcut)) return KeyboardShortcut.Deserialize(value);
         if (valueType != typeof(Color)) return Convert.ChangeType(value, valueType, CultureInfo.InvariantCulture);
         var hex = value.Trim('"', ' ', '#');

@@ -50,7 +50,7 @@ public partial class Character : MonoBehaviour
         }
 
         Vector3 p = transform.position;
-        Vector3 v = m_body != null ? m_body.linearVelocity : Vector3.zero;
+        Vector3 v = m_body.linearVelocity;
         float ground = GroundY(p + Vector3.up);
         if (v.y <= 0f && p.y <= ground + 0.05f)
         {
@@ -100,10 +100,7 @@ public partial class Character : MonoBehaviour
     private void Move(Vector3 position, Vector3 velocity)
     {
         transform.position = position;
-        if (m_body != null)
-        {
-            m_body.linearVelocity = velocity;
-        }
+        m_body.linearVelocity = velocity;
     }
 }
 

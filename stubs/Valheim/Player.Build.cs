@@ -243,7 +243,7 @@ public partial class Player
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap,
         out Collider waterSurface, bool water)
     {
-        Transform view = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
+        Transform view = GameCamera.instance.transform;
         if (Physics.Raycast(view.position, view.forward, out RaycastHit hit, 50f, water ? m_placeWaterRayMask : m_placeRayMask)
             && hit.collider.attachedRigidbody == null && Vector3.Distance(m_eye.position, hit.point) < m_maxPlaceDistance)
         {

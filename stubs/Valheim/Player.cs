@@ -32,11 +32,6 @@ public partial class Player : Humanoid
 
     private void Update()
     {
-        if (!ReferenceEquals(this, m_localPlayer))
-        {
-            return;
-        }
-
         float dt = Time.deltaTime;
         if (m_staminaRegenTimer > 0f)
         {
@@ -61,7 +56,7 @@ public partial class Player : Humanoid
     private void UpdateHover()
     {
         m_hovering = null;
-        Transform view = GameCamera.instance != null ? GameCamera.instance.transform : m_eye;
+        Transform view = GameCamera.instance.transform;
         if (Physics.Raycast(view.position, view.forward, out RaycastHit hit, 50f, s_interactMask, QueryTriggerInteraction.Collide)
             && Vector3.Distance(m_eye.position, hit.point) < m_maxInteractDistance)
         {

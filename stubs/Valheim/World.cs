@@ -161,7 +161,7 @@ public partial class EnvMan : MonoBehaviour
     public long m_environmentDuration = 666;
     public string m_debugEnv = "";
 
-    // Environments ('*' wet), and per biome "name:weight" entries ('^' Ashlands override, '!' Deep North override).
+    // Environments ('*' wet), and per biome "name:weight" entries ('^' Ashlands override).
     private static readonly string[] Environments =
         { "Clear", "Rain*", "ThunderStorm*", "Misty", "SwampRain*", "Snow", "Ashrain", "DeepForest Mist" };
 
@@ -192,11 +192,11 @@ public partial class EnvMan : MonoBehaviour
             foreach (string entry in entries.Split('|'))
             {
                 string[] part = entry.Split(':');
-                string name = part[0].TrimStart('^', '!');
+                string name = part[0].TrimStart('^');
                 list.Add(new EnvEntry
                 {
                     m_env = GetEnv(name), m_weight = int.Parse(part[1]),
-                    m_ashlandsOverride = entry[0] == '^', m_deepnorthOverride = entry[0] == '!',
+                    m_ashlandsOverride = entry[0] == '^',
                 });
             }
 
