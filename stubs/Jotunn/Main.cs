@@ -6,7 +6,6 @@ using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Managers;
-using UnityEngine;
 
 namespace Jotunn;
 
@@ -64,9 +63,4 @@ public class Main : BaseUnityPlugin
         .Where(r => r.item != null)
         .Select(r => new Piece.Requirement { m_resItem = r.item, m_amount = r.c.Amount, m_recover = r.c.Recover })
         .ToArray();
-
-    internal static void AddToScene(GameObject prefab)
-    {
-        if (ZNetScene.instance != null) ZNetScene.instance.AddPrefab(prefab);
-    }
 }

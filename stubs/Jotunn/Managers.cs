@@ -80,7 +80,7 @@ public class ItemManager
         {
             item.ItemDrop.m_itemData.m_dropPrefab = item.ItemPrefab;
             if (!db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
-            Main.AddToScene(item.ItemPrefab);
+            ZNetScene.instance.AddPrefab(item.ItemPrefab);
         }
         foreach (var item in _items)
         {
@@ -127,7 +127,7 @@ public class PieceManager
             }
             custom.Piece.m_resources = Main.Requirements(custom.Config.Requirements);
             if (!table.m_pieces.Contains(custom.PiecePrefab)) table.m_pieces.Add(custom.PiecePrefab);
-            Main.AddToScene(custom.PiecePrefab);
+            ZNetScene.instance.AddPrefab(custom.PiecePrefab);
         }
         Main.Raise(OnPiecesRegistered);
     }

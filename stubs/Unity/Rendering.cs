@@ -67,16 +67,11 @@ namespace UnityEngine
                 foreach (int[] sub in _triangles) all.AddRange(sub);
                 return all.ToArray();
             }
-            set
-            {
-                subMeshCount = 1;
-                SetTriangles(value, 0);
-            }
+            set => _triangles = new List<int[]> { (int[])value.Clone() };
         }
 
         public int[] GetTriangles(int submesh) => (int[])_triangles[submesh].Clone();
         public void SetTriangles(List<int> triangles, int submesh) => _triangles[submesh] = triangles.ToArray();
-        public void SetTriangles(int[] triangles, int submesh) => _triangles[submesh] = (int[])triangles.Clone();
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
         public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetTangents(List<Vector4> inTangents) => tangents = inTangents.ToArray();

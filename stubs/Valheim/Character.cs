@@ -1,6 +1,5 @@
 // Stand-in for Valheim's Character and Humanoid: a body that falls, lands (with fall damage), flies in
 // debug mode and dies at no health; hands that hold one item from an 8 x 4 inventory.
-using System.Linq;
 using UnityEngine;
 
 public partial class Character : MonoBehaviour

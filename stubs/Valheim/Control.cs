@@ -183,7 +183,7 @@ public partial class MessageHud : MonoBehaviour
         }
     }
 
-    public void ShowMessage(MessageType type, string text)
+    public void ShowMessage(string text)
     {
         Game.Output.WriteLine("message: " + Localization.instance.Localize(text));
     }

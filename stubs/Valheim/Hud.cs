@@ -12,7 +12,7 @@ public partial class Hud : MonoBehaviour
     public static Hud instance;
 
     public GameObject m_buildHud;
-    public GameObject[] m_requirementItems = new GameObject[0];
+    public GameObject[] m_requirementItems;
 
     public static bool IsPieceSelectionVisible() => false;
 

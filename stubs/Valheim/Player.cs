@@ -134,7 +134,7 @@ public partial class Player : Humanoid
     {
         if (MessageHud.instance != null && ReferenceEquals(this, m_localPlayer))
         {
-            MessageHud.instance.ShowMessage(type, msg);
+            MessageHud.instance.ShowMessage(msg);
         }
     }
 
