@@ -69,8 +69,7 @@ public partial class Game
         capsule.center = new Vector3(0f, 0.9f, 0f);
         capsule.height = 1.8f;
         capsule.radius = 0.4f;
-        new GameObject("Body").transform.SetParent(go.transform, false);
-        go.transform.GetChild(0).gameObject.AddComponent<MeshRenderer>();
+        new GameObject("Body", typeof(MeshRenderer)).transform.SetParent(go.transform, false);
         Transform eye = new GameObject("EyePos").transform;
         eye.SetParent(go.transform, false);
         eye.localPosition = new Vector3(0f, 1.6f, 0f);

@@ -142,8 +142,7 @@ public static class Prefabs
     // A prefab under the root, with a ZNetView unless it is only a selection (layer null).
     private static GameObject Make(string name, string layer)
     {
-        GameObject go = new GameObject(name);
-        go.transform.SetParent(s_root, false);
+        GameObject go = Child(s_root, name);
         s_made.Add(go);
         s_byName[name] = go;
         if (layer != null)
@@ -189,9 +188,7 @@ public static class Prefabs
     // A tool that wears (100, 1 a use) and builds from its own piece table.
     private static PieceTable Tool(string name, string token, string english, string tableName, Skills.SkillType skill)
     {
-        GameObject tableObject = new GameObject(tableName);
-        tableObject.transform.SetParent(s_root, false);
-        PieceTable table = tableObject.AddComponent<PieceTable>();
+        PieceTable table = Child(s_root, tableName).AddComponent<PieceTable>();
         table.m_skill = skill;
         ItemDrop.ItemData.SharedData shared = Item(name, token, english, 1);
         shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
@@ -247,9 +244,8 @@ public static class Prefabs
                 continue;
             }
 
-            GameObject snap = new GameObject("_snappoint");
+            GameObject snap = Child(piece.transform, "_snappoint");
             snap.tag = "snappoint";
-            snap.transform.SetParent(piece.transform, false);
             snap.transform.localPosition = centre + new Vector3((i & 1) == 0 ? -half.x : half.x,
                 (i & 2) == 0 ? -half.y : half.y, (i & 4) == 0 ? -half.z : half.z);
         }
@@ -276,16 +272,16 @@ public static class Prefabs
         plant.m_grownPrefabs = new[] { s_byName[grows] };
         plant.m_minScale = crop ? 1f : 0.8f;
         plant.m_maxScale = crop ? 1f : 1.2f;
-        plant.m_healthy = Child(piece.gameObject, "healthy");
-        plant.m_unhealthy = Child(piece.gameObject, "unhealthy");
+        plant.m_healthy = Child(piece.transform, "healthy");
+        plant.m_unhealthy = Child(piece.transform, "unhealthy");
         plant.m_unhealthy.SetActive(false);
         return plant;
     }
 
-    private static GameObject Child(GameObject parent, string name)
+    private static GameObject Child(Transform parent, string name)
     {
         GameObject child = new GameObject(name);
-        child.transform.SetParent(parent.transform, false);
+        child.transform.SetParent(parent, false);
         return child;
     }
 
@@ -296,7 +292,7 @@ public static class Prefabs
         Pickable pickable = go.AddComponent<Pickable>();
         pickable.m_itemPrefab = s_byName[item];
         pickable.m_respawnTimeMinutes = respawn;
-        pickable.m_hideWhenPicked = Child(go, "visual");
+        pickable.m_hideWhenPicked = Child(go.transform, "visual");
         pickable.m_hideWhenPicked.AddComponent<MeshFilter>().sharedMesh = s_mesh;
         pickable.m_hideWhenPicked.AddComponent<MeshRenderer>();
     }
