@@ -185,7 +185,8 @@ public class Component : Object
 
 public class Behaviour : Component
 {
-    public bool isActiveAndEnabled => !m_dead && m_go != null && m_go.activeInHierarchy;
+    public bool enabled { get; set; } = true;
+    public bool isActiveAndEnabled => enabled && !m_dead && m_go != null && m_go.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
