@@ -92,6 +92,13 @@ public class Issue10Tests
         var lid = stump.triangles.Chunk(3).Count(t => t.All(i => Math.Abs(y[i] - 1f) < 1e-4f));
         Assert.Equal(6, lid);
         Assert.Null(below.Invoke(null, new object[] { pyramid, -1f }));
+
+        // A trunk and a branch: each loop at the cut gets a cap of its own, none across the gap.
+        pyramid.vertices = pyramid.vertices.Concat(pyramid.vertices.Select(v => v + new Vector3(5, 0, 0))).ToArray();
+        pyramid.triangles = pyramid.triangles.Concat(pyramid.triangles.Select(i => i + 4)).ToArray();
+        var two = (Mesh)below.Invoke(null, new object[] { pyramid, 1f })!;
+        var x = two.vertices.Select(v => v.x).ToArray();
+        Assert.All(two.triangles.Chunk(3), t => Assert.InRange(t.Max(i => x[i]) - t.Min(i => x[i]), 0f, 1f));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -143,9 +144,9 @@ namespace LetsBuild
         }
 
         /// <summary>
-        /// The cap over the wound: a fan from the mean of the cut ring to each chord, emitted in
-        /// both windings so it shows from either side. Lid vertices are fresh copies with an
-        /// upward normal.
+        /// The cap over the wound: a fan from the mean of each cut ring to each of its chords,
+        /// emitted in both windings so it shows from either side. Lid vertices are fresh copies
+        /// with an upward normal.
         /// </summary>
         private static void AddLid(Builder b, List<int> output, List<(int, int)> edges)
         {
@@ -154,39 +155,59 @@ namespace LetsBuild
                 return;
             }
 
-            HashSet<int> ring = new HashSet<int>();
-            foreach ((int a, int c) in edges)
+            // Chords that meet (by position, so a seam does not part them) are one loop; each
+            // separate loop, such as a trunk and a branch, is capped over its own centre.
+            Dictionary<Vector3, Vector3> joined = new Dictionary<Vector3, Vector3>();
+            Vector3 Loop(Vector3 v)
             {
-                ring.Add(a);
-                ring.Add(c);
+                while (joined.TryGetValue(v, out Vector3 to) && !to.Equals(v))
+                {
+                    v = to;
+                }
+                return v;
             }
-
-            Vector3 p = Vector3.zero;
-            Vector4 t = Vector4.zero;
-            Color col = Color.clear;
-            Vector2 uv = Vector2.zero;
-            Vector2 uv2 = Vector2.zero;
-            foreach (int i in ring)
-            {
-                p += b.V[i];
-                t += b.T[i];
-                col += b.C[i];
-                uv += b.UV[i];
-                uv2 += b.UV2[i];
-            }
-
-            float k = 1f / ring.Count;
-            int centre = b.Add(p * k, Vector3.up, t * k, col * k, uv * k, uv2 * k);
 
             foreach ((int a, int c) in edges)
             {
-                int la = b.Lid(a), lc = b.Lid(c);
-                output.Add(centre);
-                output.Add(la);
-                output.Add(lc);
-                output.Add(centre);
-                output.Add(lc);
-                output.Add(la);
+                joined[Loop(b.V[a])] = Loop(b.V[c]);
+            }
+
+            foreach (IGrouping<Vector3, (int, int)> loop in edges.GroupBy(e => Loop(b.V[e.Item1])))
+            {
+                HashSet<int> ring = new HashSet<int>();
+                foreach ((int a, int c) in loop)
+                {
+                    ring.Add(a);
+                    ring.Add(c);
+                }
+
+                Vector3 p = Vector3.zero;
+                Vector4 t = Vector4.zero;
+                Color col = Color.clear;
+                Vector2 uv = Vector2.zero;
+                Vector2 uv2 = Vector2.zero;
+                foreach (int i in ring)
+                {
+                    p += b.V[i];
+                    t += b.T[i];
+                    col += b.C[i];
+                    uv += b.UV[i];
+                    uv2 += b.UV2[i];
+                }
+
+                float k = 1f / ring.Count;
+                int centre = b.Add(p * k, Vector3.up, t * k, col * k, uv * k, uv2 * k);
+
+                foreach ((int a, int c) in loop)
+                {
+                    int la = b.Lid(a), lc = b.Lid(c);
+                    output.Add(centre);
+                    output.Add(la);
+                    output.Add(lc);
+                    output.Add(centre);
+                    output.Add(lc);
+                    output.Add(la);
+                }
             }
         }
 

@@ -208,9 +208,8 @@ namespace LetsBuild
             foreach (var filter in sprout.GetComponentsInChildren<MeshFilter>(true))
             {
                 var stump = Stump(filter.sharedMesh);
-                if (stump == null) continue; // cut away entirely
-
                 filter.sharedMesh = stump;
+                if (stump == null) continue; // cut away entirely, or no stump to be had: nothing of it shows
 
                 // A collider the size of the stump.
                 var collider = filter.gameObject.AddComponent<BoxCollider>();
