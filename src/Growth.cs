@@ -158,7 +158,7 @@ namespace LetsBuild
 
         private static bool _inRain;
 
-        private static void AddRain(Plant __instance, ref double __result)
+        private static void AddRain(Plant plant, ref double sincePlanted)
         {
             float speed = Settings.RainGrowthSpeed.Value;
             EnvMan env = EnvMan.instance;
@@ -166,8 +166,8 @@ namespace LetsBuild
             {
                 return;
             }
-            Spot spot = Spots.GetOrCreateValue(__instance);
-            if (!Place(__instance, spot))
+            Spot spot = Spots.GetOrCreateValue(plant);
+            if (!Place(plant, spot))
             {
                 return;
             }
@@ -175,10 +175,10 @@ namespace LetsBuild
             ReadForced(env);
 
             double now = ZNet.instance.GetTimeSeconds();
-            double wet = WetSeconds(__instance, spot, env, now, now - __result);
-            if (wet > 0d && !Roofed(__instance, spot))
+            double wet = WetSeconds(plant, spot, env, now, now - sincePlanted);
+            if (wet > 0d && !Roofed(plant, spot))
             {
-                __result += wet * (speed - 1f);
+                sincePlanted += wet * (speed - 1f);
             }
         }
 
@@ -748,8 +748,8 @@ namespace LetsBuild
             {
                 return;
             }
-            var call = PlantView(__instance);
-            if (call == null || !call.IsValid())
+            var view = PlantView(__instance);
+            if (view == null || !view.IsValid())
             {
                 return;
             }
@@ -793,14 +793,14 @@ namespace LetsBuild
                 return null;
             }
 
-            float chop = rain ? Settings.RainGrowthSpeed.Value : 1f;
-            float lift = bees ? Settings.BeeGrowthSpeed.Value : 1f;
+            float rainSpeed = rain ? Settings.RainGrowthSpeed.Value : 1f;
+            float beeSpeed = bees ? Settings.BeeGrowthSpeed.Value : 1f;
 
-            string text = Texts.T("$lb_growth") + " ×" + Texts.Number(chop * lift) + " (";
+            string text = Texts.T("$lb_growth") + " ×" + Texts.Number(rainSpeed * beeSpeed) + " (";
             if (rain && bees)
             {
-                text += Texts.T("$lb_rain") + " ×" + Texts.Number(chop) + ", "
-                        + Texts.T("$lb_bees") + " ×" + Texts.Number(lift);
+                text += Texts.T("$lb_rain") + " ×" + Texts.Number(rainSpeed) + ", "
+                        + Texts.T("$lb_bees") + " ×" + Texts.Number(beeSpeed);
             }
             else
             {
@@ -819,12 +819,12 @@ namespace LetsBuild
             {
                 return;
             }
-            var call = PickableView(__instance);
-            if (call == null || !call.IsValid())
+            var view = PickableView(__instance);
+            if (view == null || !view.IsValid())
             {
                 return;
             }
-            long pickedTime = call.GetZDO().GetLong(ZDOVars.s_pickedTime, 0L);
+            long pickedTime = view.GetZDO().GetLong(ZDOVars.s_pickedTime, 0L);
             if (pickedTime <= 1L)
             {
                 return;

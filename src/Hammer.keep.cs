@@ -56,10 +56,10 @@ namespace LetsBuild
                 return;
             }
 
-            GameObject craft = ObjectDB.instance != null
+            GameObject prefab = ObjectDB.instance != null
                 ? ObjectDB.instance.GetItemPrefab(CreativeHammer.PrefabName)
                 : null;
-            if (craft == null)
+            if (prefab == null)
             {
                 Log.Warning("A builder's hammer is missing from the inventory, but the item is not registered.");
                 return;
@@ -68,7 +68,7 @@ namespace LetsBuild
             int restored = 0;
             for (int i = 0; i < missing; i++)
             {
-                if (!inventory.AddItem(craft, 1))
+                if (!inventory.AddItem(prefab, 1))
                 {
                     break;
                 }

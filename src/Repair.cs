@@ -120,7 +120,7 @@ namespace LetsBuild
             bool cost = Settings.RepairCosts.Value;
             float stamina = PlayerAccess.GetBuildStamina(__instance);
             float attackEitr = toolItem.m_shared.m_attack.m_attackEitr;
-            float wear1 = toolItem.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
+            float toolWear = toolItem.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
             int repaired = 0;
             foreach ((WearNTear wear, Piece _, float _) in damaged)
             {
@@ -157,7 +157,7 @@ namespace LetsBuild
                 __instance.UseEitr(attackEitr);
                 if (toolItem.m_shared.m_useDurability)
                 {
-                    toolItem.m_durability = Mathf.Max(0f, toolItem.m_durability - wear1);
+                    toolItem.m_durability = Mathf.Max(0f, toolItem.m_durability - toolWear);
                 }
             }
 

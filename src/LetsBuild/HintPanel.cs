@@ -351,12 +351,12 @@ namespace LetsBuild
 
         private static bool Fill(Row row, Line line)
         {
-            bool texts = SetText(row.Label, line.Text);
+            bool textChanged = SetText(row.Label, line.Text);
 
             string shape = (line.Combination ? "+" : "|") + string.Join("\u0001", line.Keys);
             if (shape == row.Shape)
             {
-                return texts;
+                return textChanged;
             }
 
             row.Shape = shape;

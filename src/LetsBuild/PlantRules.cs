@@ -39,19 +39,19 @@ internal static class PlantRules
   {
     if (a == null || b == null) return 1f;
 
-    Plant? native = a.GetComponent<Plant>();
-    Plant? nativeNeighbour = b.GetComponent<Plant>();
+    Plant? plant = a.GetComponent<Plant>();
+    Plant? neighbour = b.GetComponent<Plant>();
 
-    if (native == null && nativeNeighbour == null) return (Loose(a) + Loose(b)) / 2f;
+    if (plant == null && neighbour == null) return (Loose(a) + Loose(b)) / 2f;
 
     var key = ((long)a.GetInstanceID() << 32) | (uint)b.GetInstanceID();
     if (PairCache.TryGetValue(key, out var cached)) return cached;
 
-    var clearance = Mathf.Max(Needs(native, b), Needs(nativeNeighbour, a)) + Margin;
+    var clearance = Mathf.Max(Needs(plant, b), Needs(neighbour, a)) + Margin;
     clearance = Mathf.Max(0.2f, clearance);
     PairCache[key] = clearance;
     Log.Info(
-      $"Spacing {a.name}{(a == b ? "" : " next to " + b.name)}: {clearance.ToString("0.00")} m (grow radius {(native != null ? native.m_growRadius.ToString("0.00") : "-")}).");
+      $"Spacing {a.name}{(a == b ? "" : " next to " + b.name)}: {clearance.ToString("0.00")} m (grow radius {(plant != null ? plant.m_growRadius.ToString("0.00") : "-")}).");
     return clearance;
   }
 
@@ -94,9 +94,9 @@ internal static class PlantRules
   private static float NeedsFrom(float r, GameObject go, float scale)
   {
     spaceMask ??= LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid");
-    var native = go.GetComponent<Plant>();
-    var unhealthy = native != null && Unhealthy(native) != null ? Unhealthy(native).transform : null;
-    var unhealthyGrown = native != null && UnhealthyGrown(native) != null ? UnhealthyGrown(native).transform : null;
+    var plant = go.GetComponent<Plant>();
+    var unhealthy = plant != null && Unhealthy(plant) != null ? Unhealthy(plant).transform : null;
+    var unhealthyGrown = plant != null && UnhealthyGrown(plant) != null ? UnhealthyGrown(plant).transform : null;
 
     var highest = 0f;
     var root = go.transform.position;

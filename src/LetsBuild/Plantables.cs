@@ -84,8 +84,8 @@ namespace LetsBuild
 
                 if (pair.Value == Kind.Flower || pair.Value == Kind.Mushroom) Breakable(prefab, template);
 
-                var green = item.m_itemData.m_shared.m_name;
-                piece.m_name        = pair.Value == Kind.Bush ? $"{green} ($lb_bush)" : green;
+                var itemName = item.m_itemData.m_shared.m_name;
+                piece.m_name        = pair.Value == Kind.Bush ? $"{itemName} ($lb_bush)" : itemName;
                 piece.m_description = pair.Value == Kind.Debris ? "$lb_debris_desc" : "$lb_wild_plant_desc";
                 piece.m_icon        = item.m_itemData.GetIcon();
                 SetUpPiece(piece, template);
@@ -179,8 +179,8 @@ namespace LetsBuild
         // Only flowers and mushrooms that hide a part of themselves when picked get one, and none without a graphics device.
         private static bool Sprouts(Pickable pickable)
         {
-            var look = pickable.m_hideWhenPicked;
-            if (look == null || look == pickable.gameObject || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return false;
+            var hidden = pickable.m_hideWhenPicked;
+            if (hidden == null || hidden == pickable.gameObject || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return false;
 
             return Wild.TryGetValue(Utils.GetPrefabName(pickable.gameObject), out var kind) && (kind == Kind.Flower || kind == Kind.Mushroom);
         }
@@ -192,12 +192,12 @@ namespace LetsBuild
             sprout.name = SproutName;
 
             // Meshes only: no lights, no other renderers, and no colliders.
-            var light = new List<GameObject>();
-            foreach (var l in sprout.GetComponentsInChildren<Light>(true)) light.Add(l.gameObject);
+            var unwanted = new List<GameObject>();
+            foreach (var l in sprout.GetComponentsInChildren<Light>(true)) unwanted.Add(l.gameObject);
             foreach (var r in sprout.GetComponentsInChildren<Renderer>(true))
-                if (r is not MeshRenderer and not SkinnedMeshRenderer) light.Add(r.gameObject);
-            foreach (var g in light) if (g != null && g != sprout) Object.DestroyImmediate(g);
-            foreach (var sound in sprout.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(sound);
+                if (r is not MeshRenderer and not SkinnedMeshRenderer) unwanted.Add(r.gameObject);
+            foreach (var g in unwanted) if (g != null && g != sprout) Object.DestroyImmediate(g);
+            foreach (var collider in sprout.GetComponentsInChildren<Collider>(true)) Object.DestroyImmediate(collider);
 
             // A sprout of a piece the player planted also gets a box on the hitbox layer for each cut mesh,
             // so it can be hit just like the piece under it.
@@ -220,9 +220,9 @@ namespace LetsBuild
                 {
                     var hit = new GameObject(HitName) { layer = _hitboxLayer };
                     hit.transform.SetParent(filter.transform, false);
-                    var ball = hit.AddComponent<BoxCollider>();
-                    ball.center = collider.center;
-                    ball.size   = collider.size;
+                    var box = hit.AddComponent<BoxCollider>();
+                    box.center = collider.center;
+                    box.size   = collider.size;
                 }
             }
             return sprout.transform;
@@ -290,8 +290,8 @@ namespace LetsBuild
 
         private static void ApplyDecorations(PieceTable table, Piece template)
         {
-            var fixedCost = ItemOf("Wood");
-            if (fixedCost == null) return;
+            var wood = ItemOf("Wood");
+            if (wood == null) return;
 
             foreach (var (name, token, back) in Decorations)
             {
@@ -309,12 +309,12 @@ namespace LetsBuild
 
                 piece.m_name        = $"${token}";
                 piece.m_description = "$lb_decor_desc";
-                piece.m_icon        = Icon(prefab, fixedCost);
+                piece.m_icon        = Icon(prefab, wood);
                 SetUpPiece(piece, template);
 
                 var cost = new List<Piece.Requirement>
                 {
-                    new Piece.Requirement { m_resItem = fixedCost, m_amount = give, m_recover = false },
+                    new Piece.Requirement { m_resItem = wood, m_amount = give, m_recover = false },
                 };
                 var more = back != null ? ItemOf(back) : null;
                 if (more != null) cost.Add(new Piece.Requirement { m_resItem = more, m_amount = 1, m_recover = false });

@@ -155,14 +155,14 @@ namespace LetsBuild
             // Cast back towards the surface from the snapped spot, so the piece lands on
             // whatever is actually there.
             int mask = water ? PlayerAccess.PlaceWaterRayMask(__instance) : PlayerAccess.PlaceRayMask(__instance);
-            Vector3 down = normal.normalized;
+            Vector3 outward = normal.normalized;
 
             Vector3 landing = snapped;
             Vector3 landingNormal = normal;
             Piece landingPiece = piece;
             Heightmap landingHeightmap = heightmap;
 
-            if (Physics.Raycast(snapped + down * Reproject, -down, out RaycastHit hit, 1.2f, mask)
+            if (Physics.Raycast(snapped + outward * Reproject, -outward, out RaycastHit hit, 1.2f, mask)
                 && hit.collider != null && hit.collider.attachedRigidbody == null)
             {
                 if (_waterLayer < 0) _waterLayer = LayerMask.NameToLayer("Water");
