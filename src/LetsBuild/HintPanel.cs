@@ -580,7 +580,7 @@ namespace LetsBuild
                 return key.ToString();
             }
 
-            return global::ZInput.KeyCodeToDisplayName(key);
+            return ZInput.KeyCodeToDisplayName(key);
         }
 
         private sealed class Line

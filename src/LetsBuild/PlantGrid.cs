@@ -185,7 +185,7 @@ namespace LetsBuild
                 return false;
             }
 
-            bool bypass = (((Humanoid)player).GetInventory().ItemCheated(job.Piece.m_resources, -1, true) || cheat) && !PlayerProfile.s_bypassCheatChecks;
+            bool bypass = (player.GetInventory().ItemCheated(job.Piece.m_resources, -1, true) || cheat) && !PlayerProfile.s_bypassCheatChecks;
             if (!cheat && !ZoneSystem.instance.GetGlobalKey(job.Piece.FreeBuildKey()))
             {
                 player.ConsumeResources(job.Piece.m_resources, 0);
@@ -581,10 +581,8 @@ namespace LetsBuild
 
         private static List<Transform> PlantsAround(Vector3 centre, float radius)
         {
-            List<Transform> found = Around;
-            found.Clear();
+            Around.Clear();
             AroundSeen.Clear();
-            HashSet<int> seen = AroundSeen;
             int ghostLayer = LayerMask.NameToLayer("ghost");
 
             int count = Physics.OverlapSphereNonAlloc(centre, radius, _aroundHits, ~0, QueryTriggerInteraction.Collide);
@@ -601,12 +599,12 @@ namespace LetsBuild
                 Component plant = collider.GetComponentInParent<Plant>();
                 if (plant == null) plant = collider.GetComponentInParent<Pickable>();
                 if (plant == null) continue;
-                if (!seen.Add(plant.gameObject.GetInstanceID())) continue;
+                if (!AroundSeen.Add(plant.gameObject.GetInstanceID())) continue;
                 if (plant is Pickable pickable && !Harvest.IsGrowing(pickable)) continue;
                 ZNetView view = plant.GetComponent<ZNetView>();
-                if (view != null && view.IsValid()) found.Add(plant.transform);
+                if (view != null && view.IsValid()) Around.Add(plant.transform);
             }
-            return found;
+            return Around;
         }
 
         // ------------------------------------------------------------------ the lattice
@@ -786,7 +784,7 @@ namespace LetsBuild
                 return int.MaxValue;
             }
 
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             int floor = int.MaxValue;
             foreach (Piece.Requirement requirement in piece.m_resources)
             {

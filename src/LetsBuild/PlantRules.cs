@@ -9,7 +9,7 @@ internal static class PlantRules
 {
   private const float Margin = 0.02f;
 
-  private static readonly System.Collections.Generic.Dictionary<long, float> PairCache = new();
+  private static readonly Dictionary<long, float> PairCache = new();
   private static readonly Collider[] Hits = new Collider[256];
 
   private static readonly AccessTools.FieldRef<Plant, GameObject> Unhealthy =
@@ -25,7 +25,7 @@ internal static class PlantRules
   }
 
   // Per-item memo of the clearance of a non-plant, keyed on its instance ID.
-  private static readonly System.Collections.Generic.Dictionary<int, LooseInfo> LooseCache = new();
+  private static readonly Dictionary<int, LooseInfo> LooseCache = new();
 
   public static float Spacing(GameObject prefab)
   {
