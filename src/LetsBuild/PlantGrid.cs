@@ -707,7 +707,7 @@ namespace LetsBuild
             Neighbours.Clear();
             NeighbourSeen.Clear();
             NeighbourSpacing.Clear();
-            radius += 2f;
+            radius += NeighbourMargin;
             _neighboursCentre = centre;
             _neighboursRadius = radius;
             _neighboursPiece = piece;

@@ -57,7 +57,7 @@ namespace LetsBuild
 
         private static void ApplyAll() { ApplyWildPlants(); ApplySaplings(); }
 
-        // ── 1. Picking something up, and putting it down again ────────────────────────────
+        // ── Picking something up, and putting it down again ───────────────────────────────
 
         // We don't write a pickable's pieces from scratch; we copy a plant's, and change what is different.
         private static void ApplyWildPlants()
@@ -161,7 +161,7 @@ namespace LetsBuild
         private static readonly HashSet<string> OurDestructibles = new();
 
         /// <summary>
-        ///     A picked plant shows a stump of itself while <b>Show sprouts under picked plants</b> is on.
+        ///     A picked plant shows a stump of itself while <b>Show picked plants</b> is on.
         /// </summary>
         private static void ShowSprout(Pickable pickable)
         {
@@ -355,7 +355,7 @@ namespace LetsBuild
                     {
                         Rotation = RenderManager.IsometricRotation,
                         UseCache = true,
-                        TargetPlugin = new BepInPlugin("zenderen.valheim.letsbuild", "Lets Build", "0.7.7"),
+                        TargetPlugin = new BepInPlugin(Plugin.Guid, Plugin.Name, Plugin.Version),
                     });
                 }
                 catch (System.Exception e) { Log.Warning($"No icon for {prefab.name}: {e.Message}"); }
@@ -372,7 +372,7 @@ namespace LetsBuild
                 __result = false;
         }
 
-        // ── 2. Saplings of other biomes ───────────────────────────────────────────────────
+        // ── Saplings of other biomes ──────────────────────────────────────────────────────
 
         // A sapling the cultivator plants, the trees it may grow into, and what it costs.
         private sealed class SaplingDef
@@ -477,7 +477,7 @@ namespace LetsBuild
                 if (piece != null) piece.m_enabled = Settings.ExtraSaplings.Value;
         }
 
-        // ── 3. The growing rules ─────────────────────────────────────────────────────────
+        // ── The growing rules ────────────────────────────────────────────────────────────
 
         /// <summary>  What a plant's own prefab says of itself. </summary>
         private sealed class Facts
