@@ -1,5 +1,5 @@
-// Stand-in for Jötunn's NetworkCompatibility attribute, its Extensions namespace, and the global
-// ConfigurationManagerAttributes that Jötunn ships.
+// Stand-in for Jötunn's NetworkCompatibility attribute and the global ConfigurationManagerAttributes
+// that Jötunn ships.
 using System;
 
 namespace Jotunn.Utils
@@ -21,12 +21,6 @@ namespace Jotunn.Utils
         {
         }
     }
-}
-
-namespace Jotunn.Extensions
-{
-    // src imports this namespace and calls none of its extensions.
-    public static class GameObjectExtension;
 }
 
 public class ConfigurationManagerAttributes
