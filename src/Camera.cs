@@ -151,11 +151,11 @@ namespace LetsBuild
             _position += move * (Speed * dt);
         }
 
-        // The renderers and solid colliders the carried body had switched on,
-        // switched back on when the camera is fixed.
         private static readonly AccessTools.FieldRef<Character, float> MaxAirAltitude =
             AccessTools.FieldRefAccess<Character, float>("m_maxAirAltitude");
 
+        // The renderers and solid colliders the carried body had switched on,
+        // switched back on when the camera is fixed.
         private static readonly List<Renderer> Hidden = new List<Renderer>();
         private static readonly List<Collider> Disabled = new List<Collider>();
 
